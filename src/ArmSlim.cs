@@ -122,6 +122,25 @@ internal static class ArmSlim
         catch { }
     }
 
+    /// <summary>
+    /// Checked twice a second: on a matching avatar, applies the look when the avatar or a setting
+    /// differs from what was applied last. Off applies thickness 1 and no forward shift, which
+    /// puts the bones back as built.
+    /// </summary>
+    internal static void Update()
+    {
+        if (Enabled == null || Time.time < _next) return;
+        _next = Time.time + 0.5f;
+        Il2CppSLZ.VRMK.Avatar av = null;
+        try { av = BoneLib.Player.Avatar; } catch { }
+        if (!DalvanixMod.IsTarget(av)) return;
+        bool on = Enabled.Value, upper = IncludeUpper.Value, hand = IncludeHand.Value;
+        float t = on ? Thickness.Value : 1f, fwd = on ? Forward.Value : 0f;
+        if (av.Pointer == _avPtr && t == _appliedT && fwd == _appliedF && on == _appliedOn && upper == _appliedUpper && hand == _appliedHand) return;
+        Apply(av, t, on, upper, hand, fwd);
+        _avPtr = av.Pointer; _appliedT = t; _appliedF = fwd; _appliedOn = on; _appliedUpper = upper; _appliedHand = hand;
+    }
+
     /// <summary>Force the next apply to write the change.</summary>
     private static void Dirty() { _appliedT = -999f; }
 

@@ -274,10 +274,14 @@ namespace Dalvanix
             SwordRecolor.Init();
             ArmSlim.Init();
             Haptics.Init();
+            HealthBar.Init();
+            FingerGesture.Init();
+            QuickMenu.Init();
             // Registration is tried here and again every frame in OnUpdate, so a failure at load
             // time is retried later.
             FusionRailgun.TryRegister();
             FusionSwordNet.TryRegister();
+            FusionFinger.TryRegister();
             BuildMenu();
             // Avatar switches and level unloads arrive through BoneLib hooks from here on.
             Hooking.OnSwitchAvatarPostfix += OnAvatarSwitched;
@@ -406,6 +410,9 @@ namespace Dalvanix
             RailgunNeon.OnLevelUnloaded();
             ArmSlim.OnLevelUnloaded();
             Haptics.OnLevelUnloaded();
+            HealthBar.OnLevelUnloaded();
+            FingerGesture.OnLevelUnloaded();
+            QuickMenu.OnLevelUnloaded();
         }
 
         /// <summary>
@@ -417,10 +424,14 @@ namespace Dalvanix
             try { FusionSword.LogNetState(); } catch { }
             try { Dropkick.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("dropkick update: " + e); }
             try { Railgun.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("railgun update: " + e); }
+            try { UpdateSword(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("sword update: " + e); }
+            try { QuickMenu.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("quick menu update: " + e); }
             try { WeaponWheel.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("weapon wheel update: " + e); }
             try { FistPower.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("fist update: " + e); }
             try { GunReload.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("reload help update: " + e); }
             try { ArmSlim.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("arm slim update: " + e); }
+            try { HealthBar.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("health bar update: " + e); }
+            try { FingerGesture.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("finger gesture update: " + e); }
             // Feeds each cooldown end time to Haptics; the last argument differs between the
             // railgun and the kick.
             try { Haptics.WatchReady("railgun", Railgun.CooldownEnd, false); Haptics.WatchReady("kick", Dropkick.CooldownEnd, true); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("haptic ready: " + e); }
@@ -428,6 +439,7 @@ namespace Dalvanix
             // Registration is retried every frame until it succeeds; FusionSwordNet.Update runs
             // only if its TryRegister did not throw.
             try { FusionRailgun.TryRegister(); } catch { }
+            try { FusionFinger.TryRegister(); } catch { }
             try { FusionSwordNet.TryRegister(); FusionSwordNet.Update(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("sword net update: " + e); }
         }
 
@@ -442,6 +454,17 @@ namespace Dalvanix
             try { FixedReturn(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("sword fixed return: " + e); }
             try { RailNetFx.FixedUpdate(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("railgun net fx fixed: " + e); }
             try { FistPower.FixedUpdate(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("fist fixed: " + e); }
+            try { HealthBar.FixedUpdate(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("health bar fixed: " + e); }
+            try { FingerGesture.FixedUpdate(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("finger gesture fixed: " + e); }
+        }
+
+        /// <summary>
+        /// Runs after every Update, so the fist trails follow the hands where they ended up this
+        /// frame.
+        /// </summary>
+        public override void OnLateUpdate()
+        {
+            try { FistPower.LateUpdate(); } catch (Exception e) { Melon<DalvanixMod>.Logger.Error("fist late: " + e); }
         }
 
         // ---- multiplayer sword: ownership negotiation ----
@@ -1319,6 +1342,9 @@ namespace Dalvanix
             Jump.BuildMenu(root);
             GunReload.BuildMenu(root);
             Haptics.BuildMenu(root);
+            HealthBar.BuildMenu(root);
+            FingerGesture.BuildMenu(root);
+            QuickMenu.BuildMenu(root);
 
             // The weapon is wanted only when enabled and the current avatar matches; the avatar
             // check timer is zeroed so it is due at once, and switching off despawns right away.

@@ -1,7 +1,6 @@
 using BoneLib;
 using BoneLib.BoneMenu;
 using HarmonyLib;
-using Il2CppInterop.Runtime.Injection;
 using Il2CppSLZ.Combat;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.AI;
@@ -56,6 +55,7 @@ namespace Dalvanix
         private const float MinGravityAssistSeconds = 1.5f;
 
         private static float _cooldownEnd;
+        internal static float CooldownEnd => _cooldownEnd;
         private static bool _kicking;
         private static float _kickStart;
         private static Vector3 _kickDir;
@@ -172,6 +172,21 @@ namespace Dalvanix
             // Registration is attempted here and again every frame in Update, so a Fusion load
             // that happens later is still picked up.
             FusionDropkick.TryRegister();
+        }
+
+        /// <summary>
+        /// The quick menu's "Bind" row: the current bind's name, and a step to the next bind in
+        /// declaration order that does what the menu's Bind callback does.
+        /// </summary>
+        internal static string EnumText() => _bind.ToString();
+
+        internal static void EnumNext()
+        {
+            var values = (KickBind[])System.Enum.GetValues(typeof(KickBind));
+            _bind = values[(System.Array.IndexOf(values, _bind) + 1) % values.Length];
+            Bind.Value = _bind.ToString();
+            _bDownTime = -1f;
+            try { Cat.SaveToFile(false); } catch { }
         }
 
         internal static void BuildMenu(Page root)

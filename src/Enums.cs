@@ -30,4 +30,16 @@ namespace Dalvanix
         Arm,
         Look,
     }
+
+    /// <summary>
+    /// Button pairs that open the quick menu: hold the first, tap the second. The quick menu
+    /// cycles them in this order.
+    /// </summary>
+    internal enum MenuBind
+    {
+        LeftY_RightB,
+        LeftY_RightA,
+        LeftX_LeftY,
+        RightA_RightB,
+    }
 }

@@ -384,7 +384,7 @@ namespace Dalvanix
             byte want = NetActive ? (byte)0 : _myBits;    // 0 while the pack object is shown instead
             if (want == _sentBits && (want == 0 || Time.time < _nextResend))
                 return;
-            _nextResend = Time.time + 3f;
+            _nextResend = Time.time + ResendInterval;
             _sentBits = want;
             FusionFinger.Send(want);      // also when back to 0 -> remote ends
         }
@@ -499,6 +499,34 @@ namespace Dalvanix
         }
 
         // ---------- per-frame ----------
+        // Rigs are rescanned every ScanInterval. Each hand that Hands allows is read through
+        // Wants, on a matching avatar only; bit 1 is the left hand and bit 2 the right. Our own
+        // rig shows those bits and drives the pack objects, other players' rigs show the bits they
+        // last sent, and SendIfNeeded passes ours on.
+        internal static void Update()
+        {
+            if (Enabled == null) return;
+            if (Time.time >= _nextScan) { _nextScan = Time.time + ScanInterval; Scan(); }
+            RigManager me = null;
+            try { me = Player.RigManager; } catch { }
+            bool on = Enabled.Value && me != null && DalvanixMod.IsTarget(me.avatar);
+            bool l = on && _hands != FingerHands.RightOnly && Wants(true, ref _wantSinceL);
+            bool r = on && _hands != FingerHands.LeftOnly && Wants(false, ref _wantSinceR);
+            _myBits = (byte)((l ? 1 : 0) | (r ? 2 : 0));
+            foreach (RigState rs in _rigs.Values)
+            {
+                bool mine = me != null && rs.Rm != null && rs.Rm.Pointer == me.Pointer;
+                byte bits = 0;
+                if (mine) bits = _myBits;
+                else if (rs.Rm != null) _remoteBits.TryGetValue(rs.Rm.Pointer, out bits);
+                if (!Enabled.Value) bits = 0;
+                Apply(rs, rs.L, (bits & 1) != 0);
+                Apply(rs, rs.R, (bits & 2) != 0);
+                if (mine) { NetUpdate(0, rs.L, l); NetUpdate(1, rs.R, r); }
+            }
+            SendIfNeeded();
+        }
+
         private static void Apply(RigState rs, HandState h, bool want)
         {
             if (h == null) return;

@@ -663,6 +663,50 @@ namespace Dalvanix
             try { if (g.Mat != null) Object.Destroy(g.Mat); } catch { }
         }
 
+        /// <summary>
+        /// Slot i (0 left, 1 right) keeps one glowing sphere with a point light on a powered hand,
+        /// made again when the hand changes; a null hand removes it.
+        /// </summary>
+        static void UpdateGlow(int i, Hand hand)
+        {
+            Glow g = _glow[i];
+            if (hand == null)
+            {
+                DestroyGlow(g);
+                _glow[i] = null;
+                return;
+            }
+            try
+            {
+                if (g == null || g.Go == null || g.Hand != hand.Pointer)
+                {
+                    DestroyGlow(g);
+                    Material mat = FxMaterials.New();
+                    GameObject go = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                    go.name = "dalvanix_FistGlow";
+                    StripCollider(go);
+                    ApplyMat(go, mat);
+                    if (mat == null)
+                    {
+                        try { mat = go.GetComponent<Renderer>().material; } catch { }
+                    }
+                    go.transform.localScale = Vector3.one * 0.14f;
+                    Light l = go.AddComponent<Light>();
+                    l.type = LightType.Point;
+                    l.color = PowerColor;
+                    l.range = 0.6f;
+                    g = new Glow { Go = go, Mat = mat, Light = l, Hand = hand.Pointer };
+                    _glow[i] = g;
+                }
+                g.Go.transform.position = hand.transform.position;
+                // A slow pulse, so a powered hand reads as charged.
+                float pulse = 0.75f + 0.25f * Mathf.Sin(Time.time * 8f);
+                FxMaterials.SetColor(g.Mat, PowerColor * (1.3f * pulse), 0.45f);
+                if (g.Light != null) g.Light.intensity = 1.5f * pulse;
+            }
+            catch { }
+        }
+
         // ---- trails ----
 
         internal static void LateUpdate()

@@ -91,6 +91,27 @@ namespace Dalvanix
             Apply(id, rs);
         }
 
+        // Makes a remote player's sword match the state they report, as SetHolstered does for our
+        // own: holstered, its solid colliders turn into triggers; drawn again, they turn back.
+        // A sword that was never made a trigger here is left as it is.
+        private static void Apply(ushort id, RemoteSword rs)
+        {
+            try
+            {
+                if (rs.Go == null)
+                {
+                    if (!FusionSword.FusionLoaded) return;
+                    rs.Go = FusionSwordNetImpl.FindGameObject(id);
+                    if (rs.Go == null) return;
+                    rs.Solid = DalvanixMod.SolidSwordColliders(rs.Go);
+                }
+                if (!rs.Holstered && !rs.Applied) return;
+                foreach (var c in rs.Solid) try { if (c != null) c.isTrigger = rs.Holstered; } catch { }
+                rs.Applied = rs.Holstered;
+            }
+            catch (Exception e) { Melon<DalvanixMod>.Logger.Error("fusion sword state apply: " + e); }
+        }
+
         // While the owner of a sword that is holstered keeps sending state, reject new ownership
         // requests through Fusion's transfer gate. Once the owner has been quiet for longer than
         // StateTimeout the gate is off.

@@ -114,6 +114,20 @@ namespace Dalvanix
             }
         }
 
+        /// <summary>
+        /// The quick menu's "Open button" row: the bind's name, and a step to the next bind that
+        /// does what the menu's enum callback does.
+        /// </summary>
+        internal static string EnumText() => _bind.ToString();
+
+        internal static void EnumNext()
+        {
+            var values = (WheelBind[])Enum.GetValues(typeof(WheelBind));
+            _bind = values[(Array.IndexOf(values, _bind) + 1) % values.Length];
+            Bind.Value = _bind.ToString();
+            Save();
+        }
+
         static string SlotLabel(int i)
         {
             string name = SlotName[i].Value;
@@ -200,7 +214,8 @@ namespace Dalvanix
 
             Vector3 toWrist = lc.transform.position - head.position;
             bool looking = toWrist.magnitude <= LookMaxDist && Vector3.Angle(head.forward, toWrist) <= LookAngle;
-            bool btn = BindDown(lc);
+            // The quick menu's combo blocks the wheel, so the same press does not fire both.
+            bool btn = !QuickMenu.Blocked && BindDown(lc);
             // Holding anything in either hand blocks opening and closes an open wheel.
             bool busy = HoldingSomething(true) || HoldingSomething(false);
 
@@ -333,6 +348,25 @@ namespace Dalvanix
                 _slotGo[i] = null; _slotMat[i] = null; _slotText[i] = null;
             }
             _root = null;
+        }
+
+        /// <summary>
+        /// Closes the wheel from outside, as when the quick menu opens.
+        /// </summary>
+        internal static void ForceClose() { Close(); }
+
+        /// <summary>
+        /// Writes each slot's label: the registered weapon's name (its barcode when it has none),
+        /// shortened to fit under the slot, or "(empty)".
+        /// </summary>
+        static void RefreshLabels()
+        {
+            for (int i = 0; i < SlotCount; i++)
+            {
+                if (_slotText[i] == null) continue;
+                string name = string.IsNullOrEmpty(SlotName[i].Value) ? SlotBarcode[i].Value : SlotName[i].Value;
+                _slotText[i].text = string.IsNullOrEmpty(SlotBarcode[i].Value) ? "(empty)" : Shorten(name, 12);
+            }
         }
 
         static TextMeshPro MakeLabel(Transform parent, Vector3 lpos)

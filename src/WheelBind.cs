@@ -1,11 +1,8 @@
-using Il2Cpp;
 using MelonLoader;
 using UnityEngine;
 using Il2CppSLZ.Marrow;
 using BoneLib;
 using BoneLib.BoneMenu;
-using BoneLib.BoneMenu.UI;
-using BoneLib.BoneMenu.Elements;
 
 namespace Dalvanix
 {

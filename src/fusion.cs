@@ -1,5 +1,4 @@
 using LabFusion.Entities;
-using LabFusion.Extensions;
 using LabFusion.Network;
 using LabFusion.Network.Serialization;
 using LabFusion.SDK.Modules;
