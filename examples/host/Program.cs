@@ -22,6 +22,7 @@ static class Program
         // The multiplayer library is loaded before the mod, as the loader loads it as another mod.
         Console.WriteLine("[host] multiplayer library: " + typeof(Server).Assembly.GetName().Name);
         Level.Logged += Console.WriteLine;
+        BaseController.HapticPlayed += (c, line) => Console.WriteLine(line);
         Server.Sent += Console.WriteLine;
         Loader.Start(typeof(Dalvanix.DalvanixMod).Assembly);
         string line;
