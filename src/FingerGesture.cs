@@ -510,8 +510,9 @@ namespace Dalvanix
             RigManager me = null;
             try { me = Player.RigManager; } catch { }
             bool on = Enabled.Value && me != null && DalvanixMod.IsTarget(me.avatar);
-            bool l = on && _hands != FingerHands.RightOnly && Wants(true, ref _wantSinceL);
-            bool r = on && _hands != FingerHands.LeftOnly && Wants(false, ref _wantSinceR);
+            // Wants runs for both hands every frame, so each hold time follows the real pose.
+            bool l = Wants(true, ref _wantSinceL) && on && _hands != FingerHands.RightOnly;
+            bool r = Wants(false, ref _wantSinceR) && on && _hands != FingerHands.LeftOnly;
             _myBits = (byte)((l ? 1 : 0) | (r ? 2 : 0));
             foreach (RigState rs in _rigs.Values)
             {

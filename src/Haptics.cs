@@ -61,8 +61,9 @@ internal static class Haptics
     // ---------------- low level pulses ----------------
 
     // Level change: drop the session's watch state so stale cooldown clocks don't fire a spurious
-    // ready pulse in the new map.
-    internal static void OnLevelUnloaded() { _watch.Clear(); _done.Clear(); }
+    // ready pulse in the new map. _done is kept: cleared, a cooldown that already pulsed would
+    // pulse again on the new map's second frame.
+    internal static void OnLevelUnloaded() { _watch.Clear(); }
 
     private static BaseController Ctrl(bool left)
     {

@@ -70,7 +70,11 @@ static class Program
             case "avatar": Need(rig).SwapAvatar(Level.MakeAvatar(a[1])); break;
             case "stats": Console.WriteLine(Need(rig).avatar.gameObject.name + ": " + rig.avatar.Stats()); break;
             case "scene": Scene(); break;
-            case "server": Server.Join(); break;
+            case "server":
+                // Joining a server loads the level anew, as in the game, so the mod starts it networked.
+                if (rig != null) Level.Load(rig.avatar.gameObject.name);
+                Server.Join();
+                break;
             case "recv": if (!Server.Deliver(a[1], Server.OtherSmallId, a.Skip(2).ToArray())) Console.WriteLine("error: no handler registered for " + a[1]); break;
             default: Console.WriteLine("error: unknown command '" + a[0] + "' (see the README)"); break;
         }
@@ -127,7 +131,10 @@ static class Program
             bool root = t.parent == null;
             if (!root && go.name.IndexOf("dalvanix", StringComparison.OrdinalIgnoreCase) < 0) continue;
             sb.Append(root ? "" : "  ").Append(go.name).Append(go.activeInHierarchy ? "" : " (inactive)")
-              .Append(" at ").Append(Level.Fmt(t.position)).Append('\n');
+              .Append(" at ").Append(Level.Fmt(t.position));
+            var text = go.GetComponent<Il2CppTMPro.TextMeshPro>();
+            if (text != null) sb.Append(" \"").Append(text.text).Append('"');
+            sb.Append('\n');
         }
         Console.Write(sb.ToString());
     }

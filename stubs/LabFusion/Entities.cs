@@ -260,6 +260,8 @@ namespace LabFusion.RPC
 
         // Spawns answer on the next frame, as a server round trip would.
         private static readonly List<SpawnRequestInfo> _pending = new List<SpawnRequestInfo>();
+        // True while a crate is placed for a request here (it becomes the requester's entity).
+        internal static bool Answering;
 
         static NetworkAssetSpawner()
         {
@@ -288,7 +290,10 @@ namespace LabFusion.RPC
                 LabFusion.Headless.Server.Record("[fusion] spawn " + barcode + " failed: not in a server");
             else
             {
-                GameObject go = string.IsNullOrEmpty(barcode) ? null : Level.SpawnCrate(barcode, info.Position, info.Rotation);
+                Answering = true;
+                GameObject go;
+                try { go = string.IsNullOrEmpty(barcode) ? null : Level.SpawnCrate(barcode, info.Position, info.Rotation); }
+                finally { Answering = false; }
                 if (go == null)
                     LabFusion.Headless.Server.Record("[fusion] spawn " + barcode + " failed: unknown crate");
                 else

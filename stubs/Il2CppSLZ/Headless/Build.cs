@@ -251,7 +251,7 @@ namespace Il2CppSLZ.Headless
         }
 
         // The hip railgun: solid colliders on layer 10, a grab zone, grip orientation and muzzle markers,
-        // and the glow / navy / panel materials that the neon looks for.
+        // the glow / navy / panel materials that the neon looks for, and a blade the red recolour looks for.
         private static GameObject Railgun()
         {
             var root = new GameObject("dalvanix_Railgun");
@@ -264,6 +264,7 @@ namespace Il2CppSLZ.Headless
             Part(t, "Barrel", PrimitiveType.Cylinder, new Vector3(0f, 0.03f, 0.45f), new Vector3(0.04f, 0.2f, 0.04f), Mat("railgun_glow", Cyan), 10)
                 .transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
             Part(t, "Panel", PrimitiveType.Cube, new Vector3(0.045f, 0f, 0.1f), new Vector3(0.01f, 0.08f, 0.3f), Mat("railgun_panel", Navy));
+            Look(Node(t, "Blade", new Vector3(0f, 0.07f, 0.3f)), Mat("railgun_blade", Steel));
             GameObject grip = Node(t, "gripPoint", new Vector3(0f, -0.1f, -0.05f));
             var cap = grip.AddComponent<CapsuleCollider>();
             cap.radius = 0.04f; cap.height = 0.15f; cap.isTrigger = true;

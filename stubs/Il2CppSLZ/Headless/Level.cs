@@ -36,6 +36,8 @@ namespace Il2CppSLZ.Headless
         public static RigManager Player { get; private set; }
         public static event Action Unloaded;
         public static event Action<Avatar> AvatarSwapped;
+        // Harness: every crate placed (the multiplayer stand-in syncs it as an entity).
+        public static event Action<GameObject> CrateSpawned;
 
         // Harness: one line per game event ("[game] ..."), also raised as Logged.
         public static readonly List<string> Log = new List<string>();
@@ -103,6 +105,7 @@ namespace Il2CppSLZ.Headless
             poolee.SpawnableCrate = new SpawnableCrate { Barcode = new Barcode(barcode), Title = title };
             if (go.GetComponent<MarrowEntity>() == null) go.AddComponent<MarrowEntity>();
             Note("spawned " + barcode + " as " + go.name + " at " + Fmt(pos));
+            CrateSpawned?.Invoke(go);
             return go;
         }
 

@@ -1,6 +1,7 @@
 // Harness for the multiplayer library stand-in (not part of the library's surface): joins a
 // server with the local player and one other player, records everything the local side sends,
-// and plays the other player's side (messages from it, ownership requests by it).
+// and plays the other player's side (messages from it, ownership requests by it, crates placed in
+// the level as its entities).
 using System;
 using System.Collections.Generic;
 using Il2CppSLZ.Headless;
@@ -76,6 +77,8 @@ namespace LabFusion.Headless
         // Calling it again while joined only re-spawns the other rig if it is gone (e.g. after a level load).
         public static void Join()
         {
+            Level.CrateSpawned -= SyncCrate;
+            Level.CrateSpawned += SyncCrate;
             if (!Joined)
             {
                 var local = new PlayerID(LocalSmallId, "Local");
@@ -92,6 +95,16 @@ namespace LabFusion.Headless
                 OtherRig = Level.SpawnRig(OtherAvatar, OtherRigPosition);
                 Record("[fusion] player " + OtherSmallId + " (" + OtherName + ") rig at " + Level.Fmt(OtherRigPosition));
             }
+        }
+
+        // In a server, a crate placed in the level (not through the network spawner) is the other
+        // player's entity, as the other player's own weapon is.
+        private static void SyncCrate(GameObject go)
+        {
+            if (!Joined || LabFusion.RPC.NetworkAssetSpawner.Answering || !NetworkPlayerManager.TryGetPlayer(OtherSmallId, out var other)) return;
+            var e = NetworkEntityManager.IDManager.RegisteredEntities.Create(other.PlayerID, go, go.name);
+            e.AddExtender(new MarrowEntityExtender(go.GetComponent<Il2CppSLZ.Marrow.Interaction.MarrowEntity>()));
+            Record("[fusion] crate " + go.name + " synced as " + e + ", owner " + other.PlayerID);
         }
 
         // Server without a local id yet (the mod's "connecting" state).
