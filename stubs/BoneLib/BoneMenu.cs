@@ -24,7 +24,6 @@ namespace BoneLib.BoneMenu
         public int MaxElements { get; }
         public Page Parent { get; }
 
-        internal static void ResetRoot() => _root = null;
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {

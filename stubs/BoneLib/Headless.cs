@@ -24,9 +24,6 @@ namespace BoneLib.Headless
         /// A path that names a linked page gives its link element. Null if there is none.</summary>
         public static Element Find(string path) => Resolve(Page.Root, path);
 
-        /// <summary>The page at "Page/Sub" below Page.Root, or null.</summary>
-        public static Page FindPage(string path) => (Find(path) as PageLinkElement)?.LinkedPage ?? FindUnlinked(Page.Root, path);
-
         /// <summary>Presses an element as a player would: dir null runs a function, toggles a bool, steps an
         /// enum on ("+" also steps an enum on, "-" back); "+" / "-" step a float up or down.
         /// Returns e.g. "Speed x = 1.6". Throws KeyNotFoundException for an unknown path,
@@ -48,9 +45,6 @@ namespace BoneLib.Headless
             return e.ElementName + " = " + ValueText(e);
         }
 
-        /// <summary>Drops the whole menu (a fresh Page.Root), e.g. before building it again.</summary>
-        public static void Clear() => Page.ResetRoot();
-
         private static Element Resolve(Page page, string rest)
         {
             foreach (var e in page.Elements)
@@ -67,20 +61,6 @@ namespace BoneLib.Headless
                     Element found = Resolve(p, rest.Substring(p.Name.Length + 1));
                     if (found != null) return found;
                 }
-            return null;
-        }
-
-        private static Page FindUnlinked(Page page, string rest)
-        {
-            foreach (var p in page.SubPages)
-            {
-                if (p.Name == rest) return p;
-                if (rest.StartsWith(p.Name + "/", StringComparison.Ordinal))
-                {
-                    Page found = FindUnlinked(p, rest.Substring(p.Name.Length + 1));
-                    if (found != null) return found;
-                }
-            }
             return null;
         }
 

@@ -140,9 +140,6 @@ namespace LabFusion.Entities
         public static EntityIDManager IDManager { get; } = new EntityIDManager();
         public static EntityValidationList OwnershipTransferValidators { get; } = new EntityValidationList();
 
-        // Harness switch (Server.OtherKeepsOwnership): the other player ignores our ownership requests.
-        internal static bool OtherKeepsOwnership;
-
         // The local player asks for ownership; granted at once unless a validator refuses.
         public static void TakeOwnership(NetworkEntity entity)
         {
@@ -152,7 +149,7 @@ namespace LabFusion.Entities
         }
 
         // Moves ownership to player if the entity is registered and all validators allow.
-        internal static bool Transfer(NetworkEntity entity, PlayerID player)
+        private static bool Transfer(NetworkEntity entity, PlayerID player)
         {
             string head = "[fusion] ownership of " + entity + " -> " + player;
             if (!entity.IsRegistered)
@@ -161,11 +158,6 @@ namespace LabFusion.Entities
                 return false;
             }
             if (entity.OwnerID != null && entity.OwnerID.SmallID == player.SmallID) return true;
-            if (OtherKeepsOwnership && player == PlayerIDManager.LocalID && entity.OwnerID != PlayerIDManager.LocalID)
-            {
-                LabFusion.Headless.Server.Record(head + " not answered (owner keeps it)");
-                return false;
-            }
             IEntityValidator refusal = OwnershipTransferValidators.FirstRefusal(entity, player);
             if (refusal != null)
             {

@@ -31,12 +31,9 @@ namespace LabFusion.Player
 
     public static class NetworkCombatManager
     {
-        // Harness switch (LabFusion.Headless.Server.AllowAttacks): the server's friendly-fire rule.
-        internal static bool AllowAttacks = true;
-
         public static bool CanAttack(NetworkPlayer player)
         {
-            return AllowAttacks && player != null && player.PlayerID != null && !player.IsLocal;
+            return player != null && player.PlayerID != null && !player.IsLocal;
         }
     }
 
@@ -161,7 +158,7 @@ namespace LabFusion.Senders
                 + (attack != null ? attack.damage.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " " + attack.attackType : "no attack");
             if (part != null) line += " part=" + part;
             if (!LabFusion.Network.NetworkInfo.HasServer) line += " dropped (no server)";
-            LabFusion.Headless.Server.RecordDamage(target, attack != null ? attack.damage : 0f, line);
+            LabFusion.Headless.Server.Record(line);
         }
     }
 }

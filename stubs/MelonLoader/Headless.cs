@@ -56,9 +56,6 @@ namespace MelonLoader.Headless
             }
         }
 
-        /// <summary>Reads the preferences file again and gives existing entries the values stored there.</summary>
-        public static void ReloadPreferences() => MelonPreferences.Reload();
-
         private static void Guard(MelonMod m, Action a)
         {
             try { a(); }

@@ -11,12 +11,8 @@ using Tomlet.Models;
 
 namespace MelonLoader.Preferences
 {
-    /// <summary>Optional check applied to every value set on an entry.</summary>
-    public abstract class ValueValidator
-    {
-        public abstract bool IsValid(object value);
-        public abstract object EnsureValid(object value);
-    }
+    /// <summary>The type of CreateEntry's validator parameter (the mod passes none).</summary>
+    public abstract class ValueValidator { }
 }
 
 namespace MelonLoader
@@ -42,18 +38,6 @@ namespace MelonLoader
         {
             if (_doc == null || _docPath != FilePath) { _doc = ReadFile(); _docPath = FilePath; }
             return _doc.TryGetValue(category, out TomlValue v) ? v as TomlTable : null;
-        }
-
-        /// <summary>Reads the file again and gives every existing entry the value stored for it.</summary>
-        internal static void Reload()
-        {
-            _doc = null;
-            foreach (var c in Categories)
-            {
-                TomlTable t = StoredTable(c.Identifier);
-                if (t == null) continue;
-                foreach (var e in c.Entries) if (t.TryGetValue(e.Identifier, out TomlValue v)) e.Load(v);
-            }
         }
 
         private static TomlDocument ReadFile()
@@ -136,7 +120,7 @@ namespace MelonLoader
             var e = new MelonPreferences_Entry<T>
             {
                 Identifier = identifier, DisplayName = display_name ?? identifier, Description = description,
-                IsHidden = is_hidden, DontSaveDefault = dont_save_default, Validator = validator, Category = this,
+                IsHidden = is_hidden, DontSaveDefault = dont_save_default, Category = this,
                 DefaultValue = default_value,
             };
             e.Value = default_value;
@@ -163,7 +147,6 @@ namespace MelonLoader
         public string Description { get; internal set; }
         public bool IsHidden { get; internal set; }
         public bool DontSaveDefault { get; internal set; }
-        public ValueValidator Validator { get; internal set; }
         public MelonPreferences_Category Category { get; internal set; }
 
         public abstract void ResetToDefault();
@@ -181,7 +164,7 @@ namespace MelonLoader
         public T Value
         {
             get => _value;
-            set => _value = Validator != null ? (T)Validator.EnsureValid(value) : value;
+            set => _value = value;
         }
 
         public override void ResetToDefault() => Value = DefaultValue;

@@ -31,12 +31,5 @@ namespace UnityEngine.Headless
         public static IEnumerable<GameObject> SceneObjects => GameObject.SceneOrder();
 
         public static void DestroyImmediate(Object o) => Object.DestroyNow(o);
-
-        // Makes Shader.Find(name) answer with a shader that has these material properties.
-        public static Shader RegisterShader(string name, params string[] properties)
-        {
-            Shader.EnsureBuiltins();
-            return Shader.Register(name, properties ?? new string[0]);
-        }
     }
 }

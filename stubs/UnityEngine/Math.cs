@@ -316,7 +316,6 @@ namespace UnityEngine
         public const float Deg2Rad = PI / 180f;
         public const float Rad2Deg = 180f / PI;
         public static readonly float Epsilon = float.Epsilon;
-        public const float Infinity = float.PositiveInfinity;
 
         public static float Abs(float f) => Math.Abs(f);
         public static float Min(float a, float b) => a < b ? a : b;
@@ -339,8 +338,6 @@ namespace UnityEngine
     public static class Random
     {
         private static System.Random _rng = new System.Random(12345);
-
-        public static void InitState(int seed) { _rng = new System.Random(seed); }
 
         public static float value => (float)_rng.NextDouble();
 

@@ -123,17 +123,13 @@ namespace UnityEngine
 
         public Color GetColor(string n) => Get(n) is Color c ? c : default;
         public void SetColor(string n, Color c) { _props[n] = c; }
-        public float GetFloat(string n) => Get(n) is float f ? f : 0f;
         public void SetFloat(string n, float v) { _props[n] = v; }
 
         private string MainColor => HasProperty("_BaseColor") ? "_BaseColor" : "_Color";
         public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
 
         public void EnableKeyword(string k) { _keywords.Add(k); }
-        public void DisableKeyword(string k) { _keywords.Remove(k); }
-        public bool IsKeywordEnabled(string k) => _keywords.Contains(k);
         public void SetOverrideTag(string tag, string value) { _tags[tag] = value; }
-        public string GetTag(string tag, bool searchFallbacks) => _tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public class Mesh : Object
@@ -249,13 +245,11 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
-        public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
         public float dopplerLevel { get; set; } = 1f;
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
-        public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         // Playback position in seconds (follows Time.time while playing).
         public float time
@@ -263,9 +257,6 @@ namespace UnityEngine
             get => _playing ? _offset + (Time.time - _startTime) * Math.Abs(pitch) : _offset;
             set { _offset = value; _startTime = Time.time; }
         }
-
-        // A one-shot stops by itself once its clip has run out.
-        public bool isPlaying => _playing && clip && gameObject.activeInHierarchy && enabled && (loop || time < clip.length);
 
         public void Play() { _playing = true; _startTime = Time.time; }
         public void Stop() { _playing = false; _offset = 0f; }

@@ -141,10 +141,15 @@ namespace Dalvanix.Tests
             // The other player's weapon, holstered and drawn by its owner.
             GameObject other = Level.SpawnCrate(DalvanixMod.RailgunBarcode, new Vector3(0f, 1f, 3f), Quaternion.identity);
             string id = Server.Entities.Single(e => e.OwnerID.SmallID == Server.OtherSmallId).ID.ToString();
+            var entity = Server.Entities.Single(e => e.ID.ToString() == id);
             Assert.True(Server.Deliver("SwordStateMessage", Server.OtherSmallId, new[] { id, "true" }));
             Assert.All(Solid(other), c => Assert.True(c.isTrigger));
+            LabFusion.Entities.NetworkEntityManager.TakeOwnership(entity);   // holstered: not to be taken
+            Assert.Equal(Server.OtherSmallId, entity.OwnerID.SmallID);
             Assert.True(Server.Deliver("SwordStateMessage", Server.OtherSmallId, new[] { id, "false" }));
             Assert.All(Solid(other), c => Assert.False(c.isTrigger));
+            LabFusion.Entities.NetworkEntityManager.TakeOwnership(entity);   // drawn: it may be
+            Assert.Equal(Server.LocalSmallId, entity.OwnerID.SmallID);
         }
     }
 }

@@ -73,6 +73,10 @@ namespace Dalvanix.Tests
                 Assert.True(Vector3.Distance(orb.transform.position, new Vector3(0.17f, 1.4f, 0.55f)) < 0.2f);
                 Seconds(0.5f);   // silence ends it
                 Assert.Empty(Live("dalvanix_RailgunFx"));
+                // Registration is retried every frame, yet each handler and the validator is registered once.
+                Assert.Equal(5, Server.HandlerRegistrations.Count);
+                Assert.All(Server.HandlerRegistrations.Values, n => Assert.Equal(1, n));
+                Assert.Equal(1, Server.ValidatorCount);
             }
             finally { Railgun.NetFx.Value = true; }
         }

@@ -172,8 +172,6 @@ namespace Il2CppSLZ.Headless
 
         public static void Register(string barcode, string title, Func<GameObject> build) => Map[barcode] = (title, build);
         public static bool Exists(string barcode) => barcode != null && Map.ContainsKey(barcode);
-        public static string TitleOf(string barcode) => Exists(barcode) ? Map[barcode].title : null;
-        public static IEnumerable<string> Barcodes => Map.Keys.OrderBy(k => k, StringComparer.Ordinal).ToList();
 
         internal static bool TryBuild(string barcode, out GameObject go, out string title)
         {

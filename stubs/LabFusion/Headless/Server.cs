@@ -26,14 +26,6 @@ namespace LabFusion.Headless
         public byte[] Bytes { get; }
     }
 
-    // One player damage the local side sent.
-    public sealed class SentDamage
-    {
-        public SentDamage(byte target, float damage) { Target = target; Damage = damage; }
-        public byte Target { get; }
-        public float Damage { get; }
-    }
-
     public static class Server
     {
         public const byte LocalSmallId = 0;
@@ -47,26 +39,11 @@ namespace LabFusion.Headless
         public static readonly List<string> Log = new List<string>();
         public static event Action<string> Sent;
         public static readonly List<SentMessage> Messages = new List<SentMessage>();
-        public static readonly List<SentDamage> Damages = new List<SentDamage>();
 
         // The other player's rig (null before Join or when no level was loaded at Join).
         public static RigManager OtherRig { get; private set; }
 
         public static bool Joined { get { return NetworkInfo.HasServer && PlayerIDManager.LocalID != null; } }
-
-        // NetworkCombatManager.CanAttack answer for the other player (default true).
-        public static bool AllowAttacks
-        {
-            get { return LabFusion.Player.NetworkCombatManager.AllowAttacks; }
-            set { LabFusion.Player.NetworkCombatManager.AllowAttacks = value; }
-        }
-
-        // When true, the other player never answers our ownership requests (default false).
-        public static bool OtherKeepsOwnership
-        {
-            get { return NetworkEntityManager.OtherKeepsOwnership; }
-            set { NetworkEntityManager.OtherKeepsOwnership = value; }
-        }
 
         // How many times each message handler type was registered (by simple type name).
         public static IReadOnlyDictionary<string, int> HandlerRegistrations { get { return ModuleMessageManager.RegisterCounts; } }
@@ -105,14 +82,6 @@ namespace LabFusion.Headless
             var e = NetworkEntityManager.IDManager.RegisteredEntities.Create(other.PlayerID, go, go.name);
             e.AddExtender(new MarrowEntityExtender(go.GetComponent<Il2CppSLZ.Marrow.Interaction.MarrowEntity>()));
             Record("[fusion] crate " + go.name + " synced as " + e + ", owner " + other.PlayerID);
-        }
-
-        // Server without a local id yet (the mod's "connecting" state).
-        public static void Connect()
-        {
-            NetworkInfo.HasServer = true;
-            PlayerIDManager.LocalID = null;
-            Record("[fusion] connecting (no local id yet)");
         }
 
         public static void Leave()
@@ -162,18 +131,8 @@ namespace LabFusion.Headless
             return true;
         }
 
-        // The other player asks to own entity: runs the validators; moves ownership only if all allow.
-        public static bool RequestOwnershipAsOther(NetworkEntity entity)
-        {
-            if (entity == null || !Joined || !NetworkPlayerManager.TryGetPlayer(OtherSmallId, out var other)) return false;
-            return NetworkEntityManager.Transfer(entity, other.PlayerID);
-        }
-
         // Registered entities (for tests and the host's listing).
         public static IEnumerable<NetworkEntity> Entities { get { return NetworkEntityManager.IDManager.RegisteredEntities.All; } }
-
-        // Answers pending network spawns now instead of at the next frame start.
-        public static void FlushSpawns() { LabFusion.RPC.NetworkAssetSpawner.Flush(); }
 
         // ---- used by the library stand-in ----
 
@@ -191,12 +150,6 @@ namespace LabFusion.Headless
         internal static void RecordMessage(string type, string route, byte[] bytes, string line)
         {
             Messages.Add(new SentMessage(type, route, bytes));
-            Record(line);
-        }
-
-        internal static void RecordDamage(byte target, float damage, string line)
-        {
-            Damages.Add(new SentDamage(target, damage));
             Record(line);
         }
 
