@@ -499,10 +499,11 @@ namespace Dalvanix
         }
 
         // ---------- per-frame ----------
-        // Rigs are rescanned every ScanInterval. Each hand that Hands allows is read through
-        // Wants, on a matching avatar only; bit 1 is the left hand and bit 2 the right. Our own
-        // rig shows those bits and drives the pack objects, other players' rigs show the bits they
-        // last sent, and SendIfNeeded passes ours on.
+        // Rigs are rescanned every ScanInterval. Both hands are read through Wants every frame, so
+        // each hold time follows the real pose; a hand counts only on a matching avatar and when
+        // Hands allows it. Bit 1 is the left hand and bit 2 the right. Our own rig shows those
+        // bits and drives the pack objects, other players' rigs show the bits they last sent, and
+        // SendIfNeeded passes ours on.
         internal static void Update()
         {
             if (Enabled == null) return;
@@ -510,7 +511,6 @@ namespace Dalvanix
             RigManager me = null;
             try { me = Player.RigManager; } catch { }
             bool on = Enabled.Value && me != null && DalvanixMod.IsTarget(me.avatar);
-            // Wants runs for both hands every frame, so each hold time follows the real pose.
             bool l = Wants(true, ref _wantSinceL) && on && _hands != FingerHands.RightOnly;
             bool r = Wants(false, ref _wantSinceR) && on && _hands != FingerHands.LeftOnly;
             _myBits = (byte)((l ? 1 : 0) | (r ? 2 : 0));
