@@ -4,6 +4,7 @@ using Il2CppSLZ.Headless;
 using Il2CppSLZ.Marrow;
 using Il2CppTMPro;
 using UnityEngine;
+using UnityEngine.Headless;
 using Xunit;
 
 namespace Dalvanix.Tests
@@ -58,6 +59,29 @@ namespace Dalvanix.Tests
             Level.Load("dalvanix_TelleVo");
             Frames(3);
             Assert.Equal(0, ReadyTaps(Rig.rightController));
+        }
+
+        [Fact]
+        public void JumpOnAMatchingAvatarRisesFasterWithATapAndAPlainAvatarDoesNot()
+        {
+            static float PelvisVy() => Rig.physicsRig.m_pelvis.GetComponent<Rigidbody>().velocity.y;
+            static int Taps(BaseController c) => c.Haptics.Count(h => h.Contains("freq=220"));
+            float gravityStep = 9.81f * Engine.FrameTime;   // the take-off step's own fall
+
+            Rig.Jump(4f);
+            Frames(1);
+            Assert.InRange(PelvisVy(), 4f * Mathf.Sqrt(1.5f) - gravityStep - 0.05f, 4f * Mathf.Sqrt(1.5f) + 0.01f);
+            Assert.Equal(1, Taps(Rig.leftController));
+            Assert.Equal(1, Taps(Rig.rightController));
+
+            Rig.SwapAvatar(Level.MakeAvatar("Ford"));
+            Seconds(2f);                                    // lands
+            Rig.leftController.Haptics.Clear();
+            Rig.rightController.Haptics.Clear();
+            Rig.Jump(4f);
+            Frames(1);
+            Assert.InRange(PelvisVy(), 4f - gravityStep - 0.05f, 4f + 0.01f);
+            Assert.Equal(0, Taps(Rig.leftController) + Taps(Rig.rightController));
         }
 
         [Fact]
