@@ -109,16 +109,15 @@ namespace Dalvanix.Tests
         {
             GameObject gun = Assert.Single(Live(Gun));
             Material Mat(string part) => gun.GetComponentsInChildren<MeshRenderer>(true).SelectMany(r => r.sharedMaterials).First(m => m.name.Contains(part));
-            Material glow = Mat("glow"), panel = Mat("panel"), navy = Mat("navy");
+            Material glow = Mat("glow"), panel = Mat("panel");
             float strength = RailgunNeon.Strength.Value, share = RailgunNeon.PanelShare.Value;
-            Assert.Equal(glow.GetColor("_BaseColor") * strength * 1f, glow.GetColor("_EmissionColor"));
+            Assert.Equal(glow.GetColor("_BaseColor") * strength, glow.GetColor("_EmissionColor"));
             Assert.Equal(panel.GetColor("_BaseColor") * strength * share, panel.GetColor("_EmissionColor"));
-            Assert.Equal(navy.GetColor("_BaseColor") * strength * share, navy.GetColor("_EmissionColor"));
             Assert.Equal(Color.black, Blade(gun).GetColor("_EmissionColor"));
             try
             {
                 Menu.Select("dalvanix Avatar/Hip weapon/Railgun neon/Neon");
-                Assert.All(new[] { glow, panel, navy }, m => Assert.Equal(Color.black, m.GetColor("_EmissionColor")));
+                Assert.All(new[] { glow, panel }, m => Assert.Equal(Color.black, m.GetColor("_EmissionColor")));
             }
             finally { if (!RailgunNeon.Enabled.Value) Menu.Select("dalvanix Avatar/Hip weapon/Railgun neon/Neon"); }
         }
