@@ -402,6 +402,7 @@ namespace Dalvanix
         private static int _hover = -1;
         private static bool _hoverLeft;
         private static float _hoverSince;          // when the current hover began, for the dwell press
+        private static bool _rebuilt;              // set by Rebuild: the hand still rests on the button that pressed
         /// <summary>
         /// Earliest time a held trigger may fire a repeatable button again.
         /// </summary>
@@ -549,9 +550,11 @@ namespace Dalvanix
             if (best != _hover || bestLeft != _hoverLeft)
             {
                 _hover = best; _hoverLeft = bestLeft;
-                _hoverSince = Time.time;
+                // The first hover after a Rebuild is the button that just pressed, so its dwell is spent.
+                _hoverSince = _rebuilt ? Time.time + 99f : Time.time;
                 _nextRepeat = Time.time + RepeatDelay;
             }
+            _rebuilt = false;
             // Tinting and live text also run with nothing hovered, so the highlight clears and the
             // values stay current.
             Tint();
@@ -632,6 +635,7 @@ namespace Dalvanix
             // Also called when nothing is open; every step copes with a null root and empty lists.
             _open = false;
             _hover = -1;
+            _rebuilt = false;
             ClearWidgets();
             try { if (_root != null) UnityEngine.Object.Destroy(_root); } catch { }
             _root = null;
@@ -663,9 +667,10 @@ namespace Dalvanix
         {
             ClearWidgets();
             Build();
-            // Resetting the hover makes the next Update see a change and restart dwell and repeat
-            // timing for the new layout.
+            // Resetting the hover makes the next Update see a change and restart repeat timing for
+            // the new layout; _rebuilt keeps the dwell press from firing again on the same button.
             _hover = -1;
+            _rebuilt = true;
         }
 
         // ----- pages: keep every group to seven rows, or the far end runs off the panel -----
@@ -744,10 +749,11 @@ namespace Dalvanix
                         () => BtnColor, false);
                 }
             }
-            // page arrows and CLOSE along the bottom edge, below the last row
-            Button(new Vector3(-0.300f, -0.250f, -0.010f), new Vector3(0.100f, 0.045f, 0.012f), "<", 0.045f, () => { _page--; Rebuild(); },
+            // page arrows and CLOSE along the bottom edge, below the last row; the arrows stay right
+            // of the tab column, whose ninth tab sits at this height
+            Button(new Vector3(-0.230f, -0.250f, -0.010f), new Vector3(0.100f, 0.045f, 0.012f), "<", 0.045f, () => { _page--; Rebuild(); },
                 () => BtnColor, false);
-            Button(new Vector3(-0.170f, -0.250f, -0.010f), new Vector3(0.100f, 0.045f, 0.012f), ">", 0.045f, () => { _page++; Rebuild(); },
+            Button(new Vector3(-0.100f, -0.250f, -0.010f), new Vector3(0.100f, 0.045f, 0.012f), ">", 0.045f, () => { _page++; Rebuild(); },
                 () => BtnColor, false);
             // Close is the action itself, so it destroys the root from inside Update's press
             // handling.

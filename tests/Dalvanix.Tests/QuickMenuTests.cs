@@ -22,13 +22,15 @@ namespace Dalvanix.Tests
             Seconds(0.5f);
         }
 
-        // Puts the right hand's tip on the panel button at this panel-local point and pulls the trigger.
-        private static void Press(float x, float y)
+        // Puts the right hand's tip on the panel button at this panel-local point and pulls the trigger,
+        // or, with dwell, rests it there for a second without the trigger.
+        private static void Press(float x, float y, bool dwell = false)
         {
             Transform panel = Live("dalvanix_QuickMenu").Single().transform;
             BaseController c = Rig.rightController;
             c.transform.SetPositionAndRotation(panel.TransformPoint(new Vector3(x, y, -0.01f)) - Vector3.forward * 0.05f, Quaternion.identity);
-            c.SetTrigger(1f); Frames(1); c.SetTrigger(0f);
+            if (dwell) Seconds(1f);
+            else { c.SetTrigger(1f); Frames(1); c.SetTrigger(0f); }
             Place(c, 0f, 0f, 0f); Frames(1);
         }
 
@@ -49,8 +51,10 @@ namespace Dalvanix.Tests
 
                 Press(-0.4f, 0.135f);                              // the Dropkick tab
                 Assert.True(Shows("Dropkick  1/4"));
-                Press(-0.17f, -0.25f);                             // ">"
+                Press(-0.1f, -0.25f);                              // ">"
                 Assert.True(Shows("Dropkick  2/4"));
+                Press(-0.1f, -0.25f, dwell: true);                 // resting on ">" turns one page
+                Assert.True(Shows("Dropkick  3/4"));
                 Press(-0.4f, 0.19f);                               // back to the Avatar tab
                 Assert.True(Shows("Avatar  1/2"));
                 Press(0.36f, 0.19f);                               // "+" on the "Health x" row
