@@ -397,6 +397,7 @@ namespace Dalvanix
             foreach (var kv in _remoteCharge)
             {
                 try { if (kv.Value.Orb != null) UnityEngine.Object.Destroy(kv.Value.Orb); } catch { }
+                try { if (kv.Value.Mat != null) UnityEngine.Object.Destroy(kv.Value.Mat); } catch { }
             }
             _remoteCharge.Clear();
             // With no charge left there is nothing to end, so the next charge sends a fresh start
@@ -1503,6 +1504,7 @@ namespace Dalvanix
                     if (rc != null)
                     {
                         try { if (rc.Orb != null) UnityEngine.Object.Destroy(rc.Orb); } catch { }
+                        try { if (rc.Mat != null) UnityEngine.Object.Destroy(rc.Mat); } catch { }
                         _remoteCharge.Remove(sender);
                     }
                     return;
@@ -1555,6 +1557,7 @@ namespace Dalvanix
                 if (rc.Orb == null || Time.time - rc.LastMsg > 0.4f)
                 {
                     try { if (rc.Orb != null) UnityEngine.Object.Destroy(rc.Orb); } catch { }
+                    try { if (rc.Mat != null) UnityEngine.Object.Destroy(rc.Mat); } catch { }
                     (dead ?? (dead = new List<byte>())).Add(kv.Key);
                     continue;
                 }
@@ -1595,6 +1598,7 @@ namespace Dalvanix
                 {
                     // A beam frame means the charge was released: drop that player's orb now.
                     try { if (chargingIntoBeam.Orb != null) UnityEngine.Object.Destroy(chargingIntoBeam.Orb); } catch { }
+                    try { if (chargingIntoBeam.Mat != null) UnityEngine.Object.Destroy(chargingIntoBeam.Mat); } catch { }
                     _remoteCharge.Remove(sender);
                 }
                 if (!_remote.TryGetValue(sender, out RemoteBeam rb))

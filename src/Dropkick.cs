@@ -271,9 +271,9 @@ namespace Dalvanix
                 try
                 {
                     var phys = DalvanixMod.GetPhysRig();
-                    // If a dropkick has started during the received ragdoll, the rig is left as it
-                    // is so EndPlayerRagdoll can stand it up when the kick ends.
-                    if (phys != null && !_kicking) phys.UnRagdollRig();
+                    // If a lying dropkick has started during the received ragdoll, the rig is left
+                    // as it is so EndPlayerRagdoll can stand it up when the kick ends.
+                    if (phys != null && !(_kicking && _playerRagdolled)) phys.UnRagdollRig();
                 }
                 catch { }
             }

@@ -133,7 +133,8 @@ internal static class Haptics
         bool hadPrev = _watch.TryGetValue(key, out float prev);
         _watch[key] = cooldownEnd;
 
-        if (!hadPrev) return;          // first frame we've ever seen this clock
+        // first frame we've ever seen this clock; one already elapsed was never seen armed
+        if (!hadPrev) { if (Time.time >= cooldownEnd) _done[key] = cooldownEnd; return; }
         if (prev != cooldownEnd) return; // cast in progress: cooldownEnd just moved to a future time
         if (Time.time < cooldownEnd) return; // not elapsed yet
 

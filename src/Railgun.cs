@@ -345,6 +345,7 @@ namespace Dalvanix
             _remote.Clear();
             foreach (KeyValuePair<byte, RemoteCharge> kv in _remoteCharge)
                 try { if (kv.Value.Orb != null) Object.Destroy(kv.Value.Orb); } catch { }
+                try { if (kv.Value.Mat != null) Object.Destroy(kv.Value.Mat); } catch { }
             _remoteCharge.Clear();
             _chargeSentStart = false;
         }
@@ -1168,6 +1169,7 @@ namespace Dalvanix
                     if (rc != null)
                     {
                         try { if (rc.Orb != null) Object.Destroy(rc.Orb); } catch { }
+                        try { if (rc.Mat != null) Object.Destroy(rc.Mat); } catch { }
                         _remoteCharge.Remove(sender);
                     }
                     return;
@@ -1211,6 +1213,7 @@ namespace Dalvanix
                 if (rc.Orb == null || Time.time - rc.LastMsg > 0.4f)
                 {
                     try { if (rc.Orb != null) Object.Destroy(rc.Orb); } catch { }
+                    try { if (rc.Mat != null) Object.Destroy(rc.Mat); } catch { }
                     if (dead == null) dead = new List<byte>();
                     dead.Add(kv.Key);
                     continue;
@@ -1243,6 +1246,7 @@ namespace Dalvanix
                 if (_remoteCharge.TryGetValue(sender, out RemoteCharge rc))
                 {
                     try { if (rc.Orb != null) Object.Destroy(rc.Orb); } catch { }
+                    try { if (rc.Mat != null) Object.Destroy(rc.Mat); } catch { }
                     _remoteCharge.Remove(sender);
                 }
                 if (!_remote.TryGetValue(sender, out RemoteBeam rb))

@@ -194,9 +194,13 @@ namespace Dalvanix
         internal static void OnLevelUnloaded()
         {
             // Scene objects are destroyed with the level, so references are only dropped here, not
-            // destroyed again.
+            // destroyed again; the slot materials are not scene objects and are destroyed.
             _open = false; _root = null;
-            for (int i = 0; i < SlotCount; i++) { _slotGo[i] = null; _slotMat[i] = null; _slotText[i] = null; }
+            for (int i = 0; i < SlotCount; i++)
+            {
+                try { if (_slotMat[i] != null) UnityEngine.Object.Destroy(_slotMat[i]); } catch { }
+                _slotGo[i] = null; _slotMat[i] = null; _slotText[i] = null;
+            }
             _last = null; _lastId = 0; _hover = -1;
         }
 
