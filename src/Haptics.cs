@@ -3,7 +3,7 @@
  * create before BuildMenu or any pulse runs. Every pulse goes through Pulse, which checks the
  * Enabled switch, scales amplitude by Strength and silently drops the call when no controller can
  * be reached. The named presets fix timing, frequency and base amplitude. WatchReady keeps per-key
- * cooldown end times in two dictionaries so each elapsed cooldown gives exactly one ready pulse,
+ * cooldown end times in two dictionaries so each cooldown seen running gives exactly one ready pulse,
  * and OnLevelUnloaded empties only the watch dictionary, keeping the done marks so a cooldown that
  * already pulsed does not pulse again in the next level.
  */
