@@ -344,8 +344,10 @@ namespace Dalvanix
                 try { if (kv.Value.Vis != null) kv.Value.Vis.Destroy(); } catch { }
             _remote.Clear();
             foreach (KeyValuePair<byte, RemoteCharge> kv in _remoteCharge)
+            {
                 try { if (kv.Value.Orb != null) Object.Destroy(kv.Value.Orb); } catch { }
                 try { if (kv.Value.Mat != null) Object.Destroy(kv.Value.Mat); } catch { }
+            }
             _remoteCharge.Clear();
             _chargeSentStart = false;
         }
