@@ -2062,15 +2062,15 @@ namespace Dalvanix
                 // muzzle where the taper bends, then 10 evenly spaced to the tip, 33 in all. Each
                 // slice radius is half the taper ratio, so full width is one unit across.
                 var rnd = new System.Random(seed);
-                var fet = new List<float>();
-                for (int i = 0; i <= 22; i++) { float u = i / 22f; fet.Add(0.5f * Mathf.Pow(u, 1.4f)); }   // dense slices over the taper
-                for (int i = 1; i <= 10; i++) { fet.Add(0.5f + 0.5f * i / 10f); }   // full-width beam
+                var slices = new List<float>();
+                for (int i = 0; i <= 22; i++) { float u = i / 22f; slices.Add(0.5f * Mathf.Pow(u, 1.4f)); }   // dense slices over the taper
+                for (int i = 1; i <= 10; i++) { slices.Add(0.5f + 0.5f * i / 10f); }   // full-width beam
 
                 int cols = radial + 1;   // duplicate seam vertex closes the ring
-                var verts = new Vector3[fet.Count * cols];
-                for (int i = 0; i < fet.Count; i++)
+                var verts = new Vector3[slices.Count * cols];
+                for (int i = 0; i < slices.Count; i++)
                 {
-                    float f = fet[i];
+                    float f = slices[i];
                     float baseR = 0.5f * WidthAt(f, 0.5f);   // body taper, 50% length
                     float rot = (float)rnd.NextDouble();   // seam sits in a different place each slice
                     for (int k = 0; k <= radial; k++)
@@ -2091,7 +2091,7 @@ namespace Dalvanix
                 var tris = new List<int>();
                 // Two triangles join each pair of neighbouring vertices on adjacent slices; the
                 // seam vertex lets the last column use k+1 without wrapping.
-                for (int i = 0; i < fet.Count - 1; i++)
+                for (int i = 0; i < slices.Count - 1; i++)
                 {
                     for (int k = 0; k < radial; k++)
                     {
