@@ -1230,15 +1230,15 @@ namespace Dalvanix
             {
                 try
                 {
-                    Il2CppSLZ.Marrow.PhysicsRig prKb = DalvanixMod.GetPhysRig();
-                    if (prKb != null)
+                    Il2CppSLZ.Marrow.PhysicsRig physRig = DalvanixMod.GetPhysRig();
+                    if (physRig != null)
                     {
                         // Recoil per tick is Recoil × TickInterval / BeamTime, added to every
                         // non-kinematic body of the physics rig, so the total over the bolt comes
                         // to about Recoil. 4 × 0.1 / 1.6 = 0.25 m/s per tick over about 16 ticks
                         // gives roughly 4 m/s.
                         Vector3 push = -dir * (Recoil.Value * (TickInterval / Mathf.Max(0.2f, BeamTime.Value)));
-                        foreach (var b in prKb.GetComponentsInChildren<Rigidbody>())
+                        foreach (var b in physRig.GetComponentsInChildren<Rigidbody>())
                             if (b != null && !b.isKinematic) b.velocity += push;
                     }
                 }
