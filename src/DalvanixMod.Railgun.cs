@@ -1833,10 +1833,10 @@ namespace Dalvanix
             public void Set(Vector3 origin, Vector3 end, float el, float dur, float maxW)
             {
                 if (Root == null) return;
-                Vector3 @delta = end - origin;
+                Vector3 delta = end - origin;
                 // The length has a 5 cm floor, so the direction division never divides by zero.
-                float len = Mathf.Max(0.05f, @delta.magnitude);
-                Vector3 d = @delta / len;
+                float len = Mathf.Max(0.05f, delta.magnitude);
+                Vector3 d = delta / len;
                 Quaternion rot = Quaternion.FromToRotation(Vector3.up, d);
                 float t = Time.time - _born;
                 // Relative shape: 0 during the aim shim, then the WidthProfile curve.
