@@ -1089,8 +1089,7 @@ namespace Dalvanix
             float stepR = Mathf.Min(radius, 0.5f);
             try
             {
-                var near = Physics.SphereCastAll(origin, stepR, dir, stemLen, -1, QueryTriggerInteraction.Ignore);
-                raw.AddRange(near);
+                raw.AddRange(Physics.SphereCastAll(origin, stepR, dir, stemLen, -1, QueryTriggerInteraction.Ignore));
             }
             catch { }
             // The second cast starts one radius before the stem end, so the two sweeps overlap. It
@@ -1344,8 +1343,7 @@ namespace Dalvanix
                             {
                                 // Damage goes to the muscle that owns the hit body, or to muscle 0
                                 // when none matches.
-                                int muscle = 0;
-                                muscle = MuscleIndex(brain.puppetMaster, col);
+                                int muscle = MuscleIndex(brain.puppetMaster, col);
                                 Attack attack = new Attack();
                                 attack.damage = EnemyDamage.Value;
                                 attack.normal = -hitDir;
