@@ -124,7 +124,7 @@ namespace Dalvanix
 
         static float R2(float v)
         {
-            return (float)System.Math.Round((double)v, 2);
+            return (float)System.Math.Round(v, 2);
         }
 
         internal static void BuildMenu(BoneLib.BoneMenu.Page top)
@@ -374,11 +374,11 @@ namespace Dalvanix
                 // The limp and push run only where this client owns the NPC, through FusionNpc.
                 // The values are captured now, so later changes to settings do not affect the
                 // pending action.
-                FusionNpc.RunWhenOwned(pm, new System.Action(() =>
+                FusionNpc.RunWhenOwned(pm, () =>
                 {
                     if (rag > 0f) Dropkick.MakeLimp(brain, rag);
                     PushBody(brain, vel);
-                }), "fist bump " + name);
+                }, "fist bump " + name);
                 enemies++;
             }
 
@@ -630,11 +630,11 @@ namespace Dalvanix
             float rag = PowerRagdoll.Value;
             PuppetMaster pm = null;
             try { pm = brain.puppetMaster; } catch { }
-            FusionNpc.RunWhenOwned(pm, new System.Action(() =>
+            FusionNpc.RunWhenOwned(pm, () =>
             {
                 if (rag > 0f) Dropkick.MakeLimp(brain, rag);
                 PushBody(brain, vel);
-            }), "power punch " + name);
+            }, "power punch " + name);
             Log("power punch " + name);
         }
 
@@ -1404,7 +1404,7 @@ namespace Dalvanix
                 // The callback may run after this method returns, so it writes into the NetObj
                 // already handed back; callers must keep that same instance and never copy its
                 // fields.
-                RailNetFxImpl.Spawn(barcode, pos, rot, new System.Action<GameObject, ushort>((go, id) =>
+                RailNetFxImpl.Spawn(barcode, pos, rot, (go, id) =>
                 {
                     o.Requested = false;
                     if (go == null)
@@ -1430,7 +1430,7 @@ namespace Dalvanix
                     // exists.
                     if (o.Dead) NetDespawn(o);
                     Log("net fx spawned " + barcode + " id=" + id);
-                }));
+                });
             }
             catch (System.Exception ex)
             {
