@@ -1582,7 +1582,7 @@ namespace Dalvanix
 
             float seconds = 1.4f;
             // 1.4 s at 44100 Hz is 61740 mono samples.
-            int count = (int)(44100f * seconds);
+            int count = (int)(Rate * seconds);
             float[] data = new float[count];
             // A fixed seed makes every build of the clip identical.
             System.Random rng = new System.Random(23);
@@ -1591,12 +1591,12 @@ namespace Dalvanix
             float lp2 = 0f;
             for (int i = 0; i < count; i++)
             {
-                float t = i / 44100f;
+                float t = (float)i / Rate;
                 float noise = (float)(rng.NextDouble() * 2d - 1d);
                 float click = noise * Mathf.Exp(-t * 90f) * 1.1f;
                 // Pitch falls from 133 Hz toward 38 Hz.
                 double freq = 95d * System.Math.Exp(-t * 4d) + 38d;
-                phase += 6.283185307179586 * freq / 44100d;
+                phase += 6.283185307179586 * freq / Rate;
                 float tone = (float)System.Math.Sin(phase) * Mathf.Exp(-t * 3.2f) * 1f;
                 lp1 += (noise - lp1) * 0.06f;
                 lp2 += (lp1 - lp2) * 0.3f;
