@@ -1181,7 +1181,7 @@ namespace Dalvanix
             Color[] cols = new Color[verts.Length];
             for (int i = 0; i <= 40; i++)
             {
-                float ang = i / 40f * 3.1415927f * 2f;
+                float ang = i / 40f * Mathf.PI * 2f;
                 float cos = Mathf.Cos(ang);
                 float sin = Mathf.Sin(ang);
                 verts[i * 2] = new Vector3(cos * 0.42f, 0f, sin * 0.42f);
@@ -1596,7 +1596,7 @@ namespace Dalvanix
                 float click = noise * Mathf.Exp(-t * 90f) * 1.1f;
                 // Pitch falls from 133 Hz toward 38 Hz.
                 double freq = 95d * System.Math.Exp(-t * 4d) + 38d;
-                phase += 6.283185307179586 * freq / Rate;
+                phase += 2d * System.Math.PI * freq / Rate;
                 float tone = (float)System.Math.Sin(phase) * Mathf.Exp(-t * 3.2f) * 1f;
                 lp1 += (noise - lp1) * 0.06f;
                 lp2 += (lp1 - lp2) * 0.3f;
