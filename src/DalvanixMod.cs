@@ -486,7 +486,7 @@ namespace Dalvanix
             try
             {
                 if (g == null || _sword == null) return false;
-                return (IntPtr)g.Pointer == (IntPtr)_sword.Pointer || g.transform.IsChildOf(_sword.transform);
+                return g.Pointer == _sword.Pointer || g.transform.IsChildOf(_sword.transform);
             }
             catch { return false; }
         }
@@ -629,7 +629,7 @@ namespace Dalvanix
             {
                 if (r == null) continue;
                 if (first == null) first = r;
-                if ((UnityEngine.Object)r.transform == (UnityEngine.Object)_sword.transform) return r;
+                if (r.transform == _sword.transform) return r;
             }
             return first;
         }
@@ -795,7 +795,7 @@ namespace Dalvanix
                 if (ih == null) continue;
                 GameObject root = ih.gameObject;
                 if (!IsSwordObject(root)) continue;
-                if (list.Exists(x => (IntPtr)x.Pointer == (IntPtr)root.Pointer)) continue;
+                if (list.Exists(x => x.Pointer == root.Pointer)) continue;
                 list.Add(root);
             }
             return list.ToArray();
@@ -828,7 +828,7 @@ namespace Dalvanix
             {
                 foreach (GameObject go in AllSwordObjects())
                 {
-                    if (keep != null && (IntPtr)go.Pointer == (IntPtr)keep.Pointer) continue;
+                    if (keep != null && go.Pointer == keep.Pointer) continue;
                     Poolee pz = go.GetComponent<Poolee>();
                     if (pz != null) pz.Despawn();
                     else UnityEngine.Object.Destroy(go);
