@@ -1031,14 +1031,14 @@ namespace Dalvanix
         private static void BuildAvatarMenu(Page top)
         {
             Page p = top.CreatePage("Avatar", Color.cyan, 0, true);
-            p.CreateFloat("Health x", Color.cyan, HealthMult.Value, 0.25f, 0.5f, 15f, (Action<float>)(v => { HealthMult.Value = (float)Math.Round(v, 2); SaveAvatar(); }));
-            p.CreateFloat("Arm length x", Color.cyan, ArmLengthMult.Value, 0.05f, 0.5f, 2.0f, (Action<float>)(v => { ArmLengthMult.Value = (float)Math.Round(v, 2); SaveAvatar(); }));
-            p.CreateFloat("Arm weight x", Color.cyan, ArmMassMult.Value, 0.05f, 0.1f, 3.0f, (Action<float>)(v => { ArmMassMult.Value = (float)Math.Round(v, 2); SaveAvatar(); }));
-            p.CreateFloat("Upper strength x", Color.white, StrengthUpperMult.Value, 1f, 1f, 40, (Action<float>)(v => { StrengthUpperMult.Value = (float)Math.Round(v, 2); SaveAvatar(); }));
-            p.CreateFloat("Lower strength x", Color.white, StrengthLowerMult.Value, 1f, 1f, 40, (Action<float>)(v => { StrengthLowerMult.Value = (float)Math.Round(v, 2); SaveAvatar(); }));
-            p.CreateFloat("Speed x", Color.white, SpeedMult.Value, 0.1f, 0.5f, 10, (Action<float>)(v => { SpeedMult.Value = (float)Math.Round(v, 2); SaveAvatar(); }));
-            p.CreateFloat("Agility x", Color.white, AgilityMult.Value, 0.25f, 0.5f, 15f, (Action<float>)(v => { AgilityMult.Value = (float)Math.Round(v, 2); SaveAvatar(); }));
-            p.CreateFunction("Apply now (respawn avatar)", Color.yellow, new Action(ReapplyAvatar));
+            p.CreateFloat("Health x", Color.cyan, HealthMult.Value, 0.25f, 0.5f, 15f, v => { HealthMult.Value = (float)Math.Round(v, 2); SaveAvatar(); });
+            p.CreateFloat("Arm length x", Color.cyan, ArmLengthMult.Value, 0.05f, 0.5f, 2.0f, v => { ArmLengthMult.Value = (float)Math.Round(v, 2); SaveAvatar(); });
+            p.CreateFloat("Arm weight x", Color.cyan, ArmMassMult.Value, 0.05f, 0.1f, 3.0f, v => { ArmMassMult.Value = (float)Math.Round(v, 2); SaveAvatar(); });
+            p.CreateFloat("Upper strength x", Color.white, StrengthUpperMult.Value, 1f, 1f, 40, v => { StrengthUpperMult.Value = (float)Math.Round(v, 2); SaveAvatar(); });
+            p.CreateFloat("Lower strength x", Color.white, StrengthLowerMult.Value, 1f, 1f, 40, v => { StrengthLowerMult.Value = (float)Math.Round(v, 2); SaveAvatar(); });
+            p.CreateFloat("Speed x", Color.white, SpeedMult.Value, 0.1f, 0.5f, 10, v => { SpeedMult.Value = (float)Math.Round(v, 2); SaveAvatar(); });
+            p.CreateFloat("Agility x", Color.white, AgilityMult.Value, 0.25f, 0.5f, 15f, v => { AgilityMult.Value = (float)Math.Round(v, 2); SaveAvatar(); });
+            p.CreateFunction("Apply now (respawn avatar)", Color.yellow, ReapplyAvatar);
         }
 
         /// <summary>
@@ -1183,14 +1183,14 @@ namespace Dalvanix
                 }
                 // Outside a server the callback adopts only when no weapon is tracked and one is
                 // still wanted.
-                HelperMethods.SpawnCrate(HipBarcode, pos, rot, Vector3.one, true, new Action<GameObject>(go =>
+                HelperMethods.SpawnCrate(HipBarcode, pos, rot, Vector3.one, true, go =>
                 {
                     if (go == null || _sword != null) return;
                     PhysicsRig p2 = GetPhysRig();
                     if (!_wantSword || p2 == null) return;
                     Adopt(go, p2);
                     _swordNetworked = false;
-                }), null);
+                }, null);
             }
             catch (Exception e)
             {
@@ -1348,73 +1348,73 @@ namespace Dalvanix
 
             // The weapon is wanted only when enabled and the current avatar matches; the avatar
             // check timer is zeroed so it is due at once, and switching off despawns right away.
-            hip.CreateBool("Hip weapon enabled", Color.white, SwordEnabled.Value, new Action<bool>(v => { SwordEnabled.Value = v; Save(); _wantSword = v && Player.Avatar != null && IsTarget(Player.Avatar); _nextAvatarCheck = 0f; if (!_wantSword) DespawnSword(); }));
+            hip.CreateBool("Hip weapon enabled", Color.white, SwordEnabled.Value, v => { SwordEnabled.Value = v; Save(); _wantSword = v && Player.Avatar != null && IsTarget(Player.Avatar); _nextAvatarCheck = 0f; if (!_wantSword) DespawnSword(); });
             // Rounded to 3 decimals; these offsets only move the non-railgun pose.
-            hip.CreateFloat("Left/Right (X)", Color.white, SwordX.Value, 0.01f, -1f, 1f, new Action<float>(v => { SwordX.Value = (float)Math.Round(v, 3); Save(); }));
-            hip.CreateFloat("Up/Down (Y)", Color.white, SwordY.Value, 0.01f, -1f, 1f, new Action<float>(v => { SwordY.Value = (float)Math.Round(v, 3); Save(); }));
-            hip.CreateFloat("Fwd/Back (Z)", Color.white, SwordZ.Value, 0.01f, -1f, 1f, new Action<float>(v => { SwordZ.Value = (float)Math.Round(v, 3); Save(); }));
-            hip.CreateFloat("Tilt (deg)", Color.white, SwordTilt.Value, 5f, -90f, 90f, new Action<float>(v => { SwordTilt.Value = (float)Math.Round(v, 1); Save(); }));
+            hip.CreateFloat("Left/Right (X)", Color.white, SwordX.Value, 0.01f, -1f, 1f, v => { SwordX.Value = (float)Math.Round(v, 3); Save(); });
+            hip.CreateFloat("Up/Down (Y)", Color.white, SwordY.Value, 0.01f, -1f, 1f, v => { SwordY.Value = (float)Math.Round(v, 3); Save(); });
+            hip.CreateFloat("Fwd/Back (Z)", Color.white, SwordZ.Value, 0.01f, -1f, 1f, v => { SwordZ.Value = (float)Math.Round(v, 3); Save(); });
+            hip.CreateFloat("Tilt (deg)", Color.white, SwordTilt.Value, 5f, -90f, 90f, v => { SwordTilt.Value = (float)Math.Round(v, 1); Save(); });
             // railgun hip position/angle ----
             Page rgHip = hip.CreatePage("Railgun hip", Color.cyan, 0, true);
             // GetHipPose reads these entries each time it runs, so a change shows at the next hip
             // placement without a respawn.
-            rgHip.CreateFloat("Left/Right (X)", Color.white, RgX.Value, 0.01f, -1f, 1f, new Action<float>(v => { RgX.Value = (float)Math.Round(v, 3); Save(); }));
-            rgHip.CreateFloat("Up/Down (Y)", Color.white, RgY.Value, 0.01f, -1f, 1f, new Action<float>(v => { RgY.Value = (float)Math.Round(v, 3); Save(); }));
-            rgHip.CreateFloat("Fwd/Back (Z)", Color.white, RgZ.Value, 0.01f, -1f, 1f, new Action<float>(v => { RgZ.Value = (float)Math.Round(v, 3); Save(); }));
-            rgHip.CreateBool("Mount on chest (back)", Color.white, RgOnChest.Value, new Action<bool>(v => { RgOnChest.Value = v; Save(); }));
+            rgHip.CreateFloat("Left/Right (X)", Color.white, RgX.Value, 0.01f, -1f, 1f, v => { RgX.Value = (float)Math.Round(v, 3); Save(); });
+            rgHip.CreateFloat("Up/Down (Y)", Color.white, RgY.Value, 0.01f, -1f, 1f, v => { RgY.Value = (float)Math.Round(v, 3); Save(); });
+            rgHip.CreateFloat("Fwd/Back (Z)", Color.white, RgZ.Value, 0.01f, -1f, 1f, v => { RgZ.Value = (float)Math.Round(v, 3); Save(); });
+            rgHip.CreateBool("Mount on chest (back)", Color.white, RgOnChest.Value, v => { RgOnChest.Value = v; Save(); });
             // ---- fine rotation of the holstered railgun ----
-            rgHip.CreateFloat("Pitch (deg)", Color.cyan, RgHipPitch.Value, 15f, -180, 180, new Action<float>(v => { RgHipPitch.Value = (float)Math.Round(v, 1); Save(); }));
-            rgHip.CreateFloat("Yaw (deg)", Color.cyan, RgHipYaw.Value, 15f, -180, 180, new Action<float>(v => { RgHipYaw.Value = (float)Math.Round(v, 1); Save(); }));
-            rgHip.CreateFloat("Roll (deg)", Color.cyan, RgHipRoll.Value, 15f, -180, 180, new Action<float>(v => { RgHipRoll.Value = (float)Math.Round(v, 1); Save(); }));
+            rgHip.CreateFloat("Pitch (deg)", Color.cyan, RgHipPitch.Value, 15f, -180, 180, v => { RgHipPitch.Value = (float)Math.Round(v, 1); Save(); });
+            rgHip.CreateFloat("Yaw (deg)", Color.cyan, RgHipYaw.Value, 15f, -180, 180, v => { RgHipYaw.Value = (float)Math.Round(v, 1); Save(); });
+            rgHip.CreateFloat("Roll (deg)", Color.cyan, RgHipRoll.Value, 15f, -180, 180, v => { RgHipRoll.Value = (float)Math.Round(v, 1); Save(); });
             // Prints the hip placement values in one line for copying into defaults.
-            rgHip.CreateFunction("Log current hip values", Color.green, new Action(() =>
+            rgHip.CreateFunction("Log current hip values", Color.green, () =>
             {
                 Melon<DalvanixMod>.Logger.Msg("[railgun] hip X=" + RgX.Value + " Y=" + RgY.Value + " Z=" + RgZ.Value + " tilt=" + RgTilt.Value + " pitch=" + RgHipPitch.Value + " yaw=" + RgHipYaw.Value + " roll=" + RgHipRoll.Value + " gripOut=" + RgGripOut.Value);
-            }));
+            });
             // Range 0–90 matches GetHipPose: 0 points straight back and 90 straight down.
-            rgHip.CreateFloat("Muzzle down (deg)", Color.white, RgTilt.Value, 5f, 0f, 90f, new Action<float>(v => { RgTilt.Value = (float)Math.Round(v, 1); Save(); }));
+            rgHip.CreateFloat("Muzzle down (deg)", Color.white, RgTilt.Value, 5f, 0f, 90f, v => { RgTilt.Value = (float)Math.Round(v, 1); Save(); });
             RailgunNeon.BuildMenu(hip);
             Page rgGrip = hip.CreatePage("Railgun grip", Color.cyan, 0, true);
             // Grip sliders call ReapplyRailgunGrip so the live gun changes at once; "Grip faces
             // out" does not, since only GetHipPose reads it.
-            rgGrip.CreateFloat("Pitch (deg)", Color.white, RgGripPitch.Value, 15f, -180, 180, new Action<float>(v => { RgGripPitch.Value = (float)Math.Round(v, 1); Save(); ReapplyRailgunGrip(); }));
-            rgGrip.CreateFloat("Yaw (deg)", Color.white, RgGripYaw.Value, 15f, -180, 180, new Action<float>(v => { RgGripYaw.Value = (float)Math.Round(v, 1); Save(); ReapplyRailgunGrip(); }));
-            rgGrip.CreateFloat("Roll (deg)", Color.white, RgGripRoll.Value, 15f, -180, 180, new Action<float>(v => { RgGripRoll.Value = (float)Math.Round(v, 1); Save(); ReapplyRailgunGrip(); }));
-            rgGrip.CreateFloat("Railgun size", Color.cyan, RgScale.Value, 0.05f, 0.3f, 2f, new Action<float>(v => { RgScale.Value = (float)Math.Round(v, 2); Save(); ReapplyRailgunGrip(); }));
-            rgGrip.CreateBool("Grip faces out", Color.white, RgGripOut.Value, new Action<bool>(v => { RgGripOut.Value = v; Save(); }));
-            rgGrip.CreateFloat("Grab radius (m)", Color.white, RgGrabRadius.Value, 0.005f, 0.02f, 0.15f, new Action<float>(v => { RgGrabRadius.Value = (float)Math.Round(v, 3); Save(); ReapplyRailgunGrip(); }));
-            rgGrip.CreateFloat("Grab height (m)", Color.white, RgGrabHeight.Value, 0.02f, 0.05f, 0.50f, new Action<float>(v => { RgGrabHeight.Value = (float)Math.Round(v, 3); Save(); ReapplyRailgunGrip(); }));
-            rgGrip.CreateFloat("Rotation limit (deg)", Color.gray, RgGripRotLimit.Value, 5f, 5f, 180f, new Action<float>(v => { RgGripRotLimit.Value = (float)Math.Round(v, 1); Save(); ReapplyRailgunGrip(); }));
-            rgGrip.CreateFunction("Log current grip values", Color.green, new Action(() =>
+            rgGrip.CreateFloat("Pitch (deg)", Color.white, RgGripPitch.Value, 15f, -180, 180, v => { RgGripPitch.Value = (float)Math.Round(v, 1); Save(); ReapplyRailgunGrip(); });
+            rgGrip.CreateFloat("Yaw (deg)", Color.white, RgGripYaw.Value, 15f, -180, 180, v => { RgGripYaw.Value = (float)Math.Round(v, 1); Save(); ReapplyRailgunGrip(); });
+            rgGrip.CreateFloat("Roll (deg)", Color.white, RgGripRoll.Value, 15f, -180, 180, v => { RgGripRoll.Value = (float)Math.Round(v, 1); Save(); ReapplyRailgunGrip(); });
+            rgGrip.CreateFloat("Railgun size", Color.cyan, RgScale.Value, 0.05f, 0.3f, 2f, v => { RgScale.Value = (float)Math.Round(v, 2); Save(); ReapplyRailgunGrip(); });
+            rgGrip.CreateBool("Grip faces out", Color.white, RgGripOut.Value, v => { RgGripOut.Value = v; Save(); });
+            rgGrip.CreateFloat("Grab radius (m)", Color.white, RgGrabRadius.Value, 0.005f, 0.02f, 0.15f, v => { RgGrabRadius.Value = (float)Math.Round(v, 3); Save(); ReapplyRailgunGrip(); });
+            rgGrip.CreateFloat("Grab height (m)", Color.white, RgGrabHeight.Value, 0.02f, 0.05f, 0.50f, v => { RgGrabHeight.Value = (float)Math.Round(v, 3); Save(); ReapplyRailgunGrip(); });
+            rgGrip.CreateFloat("Rotation limit (deg)", Color.gray, RgGripRotLimit.Value, 5f, 5f, 180f, v => { RgGripRotLimit.Value = (float)Math.Round(v, 1); Save(); ReapplyRailgunGrip(); });
+            rgGrip.CreateFunction("Log current grip values", Color.green, () =>
             {
                 Melon<DalvanixMod>.Logger.Msg("[railgun] grip pitch=" + RgGripPitch.Value + " yaw=" + RgGripYaw.Value + " roll=" + RgGripRoll.Value + " rotLimit=" + RgGripRotLimit.Value);
-            }));
+            });
             // Return settings are saved values only; nothing is applied to the live weapon here.
-            hip.CreateFloat("Return delay (sec)", Color.white, SwordReturnDelay.Value, 0.5f, 0f, 30f, new Action<float>(v => { SwordReturnDelay.Value = (float)Math.Round(v, 1); Save(); }));
-            hip.CreateBool("Return animation", Color.white, SwordReturnAnim.Value, new Action<bool>(v => { SwordReturnAnim.Value = v; Save(); }));
-            hip.CreateFloat("Return anim time (sec)", Color.white, SwordReturnAnimTime.Value, 0.1f, 0.1f, 3f, new Action<float>(v => { SwordReturnAnimTime.Value = (float)Math.Round(v, 2); Save(); }));
-            hip.CreateFloat("Hip snap distance (m)", Color.white, SwordHipSnap.Value, 0.05f, 0f, 1f, new Action<float>(v => { SwordHipSnap.Value = (float)Math.Round(v, 2); Save(); }));
-            hip.CreateBool("Only I can draw (multi)", Color.yellow, SwordOwnerOnlyDraw.Value, new Action<bool>(v => { SwordOwnerOnlyDraw.Value = v; Save(); }));
+            hip.CreateFloat("Return delay (sec)", Color.white, SwordReturnDelay.Value, 0.5f, 0f, 30f, v => { SwordReturnDelay.Value = (float)Math.Round(v, 1); Save(); });
+            hip.CreateBool("Return animation", Color.white, SwordReturnAnim.Value, v => { SwordReturnAnim.Value = v; Save(); });
+            hip.CreateFloat("Return anim time (sec)", Color.white, SwordReturnAnimTime.Value, 0.1f, 0.1f, 3f, v => { SwordReturnAnimTime.Value = (float)Math.Round(v, 2); Save(); });
+            hip.CreateFloat("Hip snap distance (m)", Color.white, SwordHipSnap.Value, 0.05f, 0f, 1f, v => { SwordHipSnap.Value = (float)Math.Round(v, 2); Save(); });
+            hip.CreateBool("Only I can draw (multi)", Color.yellow, SwordOwnerOnlyDraw.Value, v => { SwordOwnerOnlyDraw.Value = v; Save(); });
             // Despawns now, then clears the spawn flag and zeroes the spawn timer so a new weapon
             // is not held back by the 3 s delay.
-            hip.CreateFunction("Respawn weapon", Color.green, new Action(() => { DespawnSword(); _spawning = false; _nextSpawnTime = 0f; }));
+            hip.CreateFunction("Respawn weapon", Color.green, () => { DespawnSword(); _spawning = false; _nextSpawnTime = 0f; });
             ArmSlim.BuildMenu(hip);
             // ---- damage & weight (current stats; the live sword updates immediately) ----
             Page stats = hip.CreatePage("Weapon stats", Color.yellow, 0, true);
             // Element references are kept so "Reset to default" can move the sliders along with
             // the values.
-            _stabEl = stats.CreateFloat("Stab damage", Color.white, SwordStabDamage.Value, 0.5f, 0f, 100f, new Action<float>(v => { SwordStabDamage.Value = (float)Math.Round(v, 2); Save(); ApplySwordStats(true); }));
-            _slashEl = stats.CreateFloat("Slash damage", Color.white, SwordSlashDamage.Value, 0.5f, 0f, 100f, new Action<float>(v => { SwordSlashDamage.Value = (float)Math.Round(v, 2); Save(); ApplySwordStats(true); }));
-            _massEl = stats.CreateFloat("Weight (kg)", Color.white, SwordMass.Value, 0.1f, 0.1f, 20f, new Action<float>(v => { SwordMass.Value = (float)Math.Round(v, 2); Save(); ApplySwordStats(true); }));
-            _bluntEl = stats.CreateFloat("Blunt damage mult", Color.white, SwordBluntMult.Value, 0.25f, 0f, 20f, new Action<float>(v => { SwordBluntMult.Value = (float)Math.Round(v, 2); Save(); ApplySwordStats(true); }));
+            _stabEl = stats.CreateFloat("Stab damage", Color.white, SwordStabDamage.Value, 0.5f, 0f, 100f, v => { SwordStabDamage.Value = (float)Math.Round(v, 2); Save(); ApplySwordStats(true); });
+            _slashEl = stats.CreateFloat("Slash damage", Color.white, SwordSlashDamage.Value, 0.5f, 0f, 100f, v => { SwordSlashDamage.Value = (float)Math.Round(v, 2); Save(); ApplySwordStats(true); });
+            _massEl = stats.CreateFloat("Weight (kg)", Color.white, SwordMass.Value, 0.1f, 0.1f, 20f, v => { SwordMass.Value = (float)Math.Round(v, 2); Save(); ApplySwordStats(true); });
+            _bluntEl = stats.CreateFloat("Blunt damage mult", Color.white, SwordBluntMult.Value, 0.25f, 0f, 20f, v => { SwordBluntMult.Value = (float)Math.Round(v, 2); Save(); ApplySwordStats(true); });
             // Writes the defaults, saves and applies them to the live weapon before refreshing the
             // sliders, so a failed slider refresh cannot undo the reset.
-            stats.CreateFunction("Reset to default", Color.green, new Action(() =>
+            stats.CreateFunction("Reset to default", Color.green, () =>
             {
                 SwordStabDamage.Value = DefaultStabDamage; SwordSlashDamage.Value = DefaultSlashDamage; SwordMass.Value = DefaultSwordMass; SwordBluntMult.Value = DefaultBluntMult;
                 Save(); ApplySwordStats(true);
                 try { _stabEl.Value = DefaultStabDamage; _slashEl.Value = DefaultSlashDamage; _massEl.Value = DefaultSwordMass; _bluntEl.Value = DefaultBluntMult; } catch { }
-            }));
+            });
         }
         // BoneLib FloatElement refs so "Reset to default" can refresh the sliders
         private static FloatElement _stabEl, _slashEl, _massEl, _bluntEl;
