@@ -563,8 +563,7 @@ namespace Dalvanix
             // arc: blend the straight lerp upward and back down so the sword flies over/around
             float arc = Mathf.Clamp(Vector3.Distance(_returnFromPos, tp) * 0.25f, 0.15f, 1.5f) * Mathf.Sin(Mathf.PI * u);
             pos = Vector3.Lerp(_returnFromPos, tp, s) + Vector3.up * arc;
-            Quaternion a = _returnFromRot, b = tr;
-            Quaternion r = Quaternion.Slerp(a, b, s);
+            Quaternion r = Quaternion.Slerp(_returnFromRot, tr, s);
             // a slight extra spin that fades out as it lands
             Quaternion spin = Quaternion.AngleAxis(360f * (1f - s), Vector3.up);
             rot = r * spin;
