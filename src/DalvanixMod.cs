@@ -828,8 +828,8 @@ namespace Dalvanix
                 foreach (GameObject go in AllSwordObjects())
                 {
                     if (keep != null && go.Pointer == keep.Pointer) continue;
-                    Poolee pz = go.GetComponent<Poolee>();
-                    if (pz != null) pz.Despawn();
+                    Poolee poolee = go.GetComponent<Poolee>();
+                    if (poolee != null) poolee.Despawn();
                     else UnityEngine.Object.Destroy(go);
                 }
             }
@@ -1117,10 +1117,10 @@ namespace Dalvanix
                     // Stays on the pelvis when the chest is missing or throws.
                     try { if (phys.m_chest != null) pelvis = phys.m_chest; } catch { }
                 }
-                float tr = RgTilt.Value * Mathf.Deg2Rad; // muzzle angle below horizontal (0 = straight back)
+                float tilt = RgTilt.Value * Mathf.Deg2Rad; // muzzle angle below horizontal (0 = straight back)
                 // Tilt 0 points the muzzle straight back along −z; 45° gives (0, −0.707, −0.707),
                 // down and back; 90° points straight down.
-                Vector3 aimDir = new Vector3(0f, -Mathf.Sin(tr), -Mathf.Cos(tr));
+                Vector3 aimDir = new Vector3(0f, -Mathf.Sin(tilt), -Mathf.Cos(tilt));
                 // keep the gun on the chosen left/right side
                 Vector3 up = (RgX.Value <= 0f) ? Vector3.right : Vector3.left;
                 if (!RgGripOut.Value) up = -up; // flipped unless the grip faces out
