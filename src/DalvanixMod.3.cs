@@ -87,10 +87,10 @@ public partial class DalvanixMod : MelonMod
         SwordReturnAnim = Cat.CreateEntry("ReturnAnimation", true, "Return animation", "Sword flies back to the hip instead of teleporting");
         SwordReturnAnimTime = Cat.CreateEntry("ReturnAnimationTime", 0.6f, "Return animation time", "Seconds the fly-back takes");
         SwordOwnerOnlyDraw = Cat.CreateEntry("OwnerOnlyDraw", true, "Only I can draw", "Multiplayer: if another player grabs the sword from your hip, it is taken back to your hip");
-        SwordStabDamage = Cat.CreateEntry("StabDamage", 2.5f, "Stab damage", "Damage of the sword tip (stab)");
-        SwordSlashDamage = Cat.CreateEntry("SlashDamage", 2f, "Slash damage", "Damage of the sword edges (slash)");
-        SwordMass = Cat.CreateEntry("Mass", 1.9f, "Weight (kg)", "Sword weight. Heavier hits harder but swings slower");
-        SwordBluntMult = Cat.CreateEntry("BluntMult", 1f, "Blunt damage mult", "Damage multiplier when hitting with the flat/handle");
+        SwordStabDamage = Cat.CreateEntry("StabDamage", DefaultStabDamage, "Stab damage", "Damage of the sword tip (stab)");
+        SwordSlashDamage = Cat.CreateEntry("SlashDamage", DefaultSlashDamage, "Slash damage", "Damage of the sword edges (slash)");
+        SwordMass = Cat.CreateEntry("Mass", DefaultSwordMass, "Weight (kg)", "Sword weight. Heavier hits harder but swings slower");
+        SwordBluntMult = Cat.CreateEntry("BluntMult", DefaultBluntMult, "Blunt damage mult", "Damage multiplier when hitting with the flat/handle");
         // straight back to the hip when you let go right next to the hip
         SwordHipSnap = Cat.CreateEntry("HipSnapDistance", 0.3f, "Hip snap distance", "Let go of the sword within this distance (m) of its hip spot and it goes straight back to the hip (0 = off)");
         // Writes once so the newly created entries are stored with their defaults.
@@ -309,7 +309,7 @@ public partial class DalvanixMod : MelonMod
             // actually holds the grip.
             var p = _sword.transform.position;
             // Same radius as MyHandNearDistance, squared to skip the square root: 0.1225.
-            const float near2 = 0.35f * 0.35f;    // hand-close
+            const float near2 = MyHandNearDistance * MyHandNearDistance;    // hand-close
             var left = Player.LeftHand;
             var right = Player.RightHand;
             if (left != null && (left.transform.position - p).sqrMagnitude <= near2) return true;
