@@ -132,7 +132,7 @@ namespace Dalvanix
             LieAngle = Cat.CreateEntry("LieAngle", 15f, "Lie angle", "Degrees your head is raised above horizontal while lying (0 = flat)");
             KickTime = Cat.CreateEntry("KickTime", 0.9f, "Kick time", "Seconds the kick hits and you stay lying down");
             RagdollTime = Cat.CreateEntry("RagdollTime", 3f, "Ragdoll time", "Seconds enemies stay limp after being hit");
-            Cooldown = Cat.CreateEntry("Cooldown", MinGravityAssistSeconds, "Cooldown", "Seconds between dropkicks");
+            Cooldown = Cat.CreateEntry("Cooldown", 1.5f, "Cooldown", "Seconds between dropkicks");
             GravityAssist = Cat.CreateEntry("GravityAssist", true, "Gravity assist",
                 "Apply gravity to hit enemies while they are limp (fixes enemies floating away)");
             PunchSound = Cat.CreateEntry("PunchSound", true, "Punch sound",
