@@ -407,8 +407,7 @@ namespace Dalvanix
             }
             catch (System.Exception ex) { Melon<DalvanixMod>.Logger.Error("dropkick lunge: " + ex); }
 
-            string how = "start dir=" + _kickDir + " lieDown=" + _playerRagdolled;
-            Log(how);
+            Log("start dir=" + _kickDir + " lieDown=" + _playerRagdolled);
         }
 
         /// <summary>t가 parent 아래(자식)에 있는지</summary>
