@@ -451,9 +451,9 @@ namespace Dalvanix
                 var pose = Quaternion.LookRotation(lieUp, lieDir) * Quaternion.Inverse(currentLook);
 
                 // 손 아래 Rigidbody는 건드리지 않음
-                Transform knownL = null, knownR = null;
-                try { if (phys.leftHand != null) knownL = phys.leftHand.transform; } catch { }
-                try { if (phys.rightHand != null) knownR = phys.rightHand.transform; } catch { }
+                Transform handL = null, handR = null;
+                try { if (phys.leftHand != null) handL = phys.leftHand.transform; } catch { }
+                try { if (phys.rightHand != null) handR = phys.rightHand.transform; } catch { }
                 // 즉시 눕기: 골반을 기준으로 몸 전체를 눕힌 자세로 옮김
                 if (InstantLie.Value)
                 {
@@ -464,7 +464,7 @@ namespace Dalvanix
                         foreach (var rb in phys.GetComponentsInChildren<Rigidbody>())
                         {
                             if (rb == null || rb.isKinematic) continue;
-                            if (IsUnder(rb.transform, knownL) || IsUnder(rb.transform, knownR)) continue;
+                            if (IsUnder(rb.transform, handL) || IsUnder(rb.transform, handR)) continue;
                             // Each body is rotated around the pelvis, so the pelvis stays put and
                             // the rest of the body swings into the lying pose around it.
                             Vector3 p = anchor0 + pose * (rb.position - anchor0);
@@ -486,7 +486,7 @@ namespace Dalvanix
                 foreach (var rb in phys.GetComponentsInChildren<Rigidbody>())
                 {
                     if (rb == null || rb.isKinematic) continue;
-                    if (IsUnder(rb.transform, knownL) || IsUnder(rb.transform, knownR)) continue;
+                    if (IsUnder(rb.transform, handL) || IsUnder(rb.transform, handR)) continue;
                     rbs.Add(rb);
                     // After a snap, the bodies are already lying, so their current rotation is the
                     // target; without a snap, the target is the pose applied to their standing
