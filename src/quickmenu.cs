@@ -468,7 +468,7 @@ namespace Dalvanix
             // against, so the frame is skipped with the state unchanged.
             if (left == null || right == null || head == null) return;
 
-            bool modPress = false, modRelease = false;
+            bool modPress = false, trigPress = false;
             try
             {
                 // Down events last one frame, so the held flags are kept from down and up events.
@@ -481,18 +481,18 @@ namespace Dalvanix
                 if (right.GetBButtonDown()) _rbDown = true;
                 if (right.GetBButtonUp()) _rbDown = false;
 
-                // modPress is the first button's down event this frame, and modRelease is the
+                // modPress is the first button's down event this frame, and trigPress is the
                 // second button's down event this frame.
                 switch (_bind)
                 {
                     case MenuBind.LeftY_RightA:
-                        modPress = left.GetBButtonDown(); modRelease = right.GetAButtonDown(); break;
+                        modPress = left.GetBButtonDown(); trigPress = right.GetAButtonDown(); break;
                     case MenuBind.LeftX_LeftY:
-                        modPress = left.GetAButtonDown(); modRelease = left.GetBButtonDown(); break;
+                        modPress = left.GetAButtonDown(); trigPress = left.GetBButtonDown(); break;
                     case MenuBind.RightA_RightB:
-                        modPress = right.GetAButtonDown(); modRelease = right.GetBButtonDown(); break;
+                        modPress = right.GetAButtonDown(); trigPress = right.GetBButtonDown(); break;
                     default: // LeftY_RightB
-                        modPress = left.GetBButtonDown(); modRelease = right.GetBButtonDown(); break;
+                        modPress = left.GetBButtonDown(); trigPress = right.GetBButtonDown(); break;
                 }
             }
             catch { }
@@ -501,13 +501,13 @@ namespace Dalvanix
             bool trigHeld = TrigHeld();
             // The second button's press time, kept for the case where it is tapped just before the
             // first button.
-            if (modRelease) _trigDownAt = Time.time;     // remember when the second button went down
+            if (trigPress) _trigDownAt = Time.time;     // remember when the second button went down
             // Holding the first button alone already blocks the wheel; this is refreshed every
             // frame to 0.25 s ahead.
             if (held) BlockUntil = Time.time + 0.25f;
 
             // both buttons together, pressed in either order, toggle the panel
-            if (((held && modRelease) || (modPress && trigHeld) ||
+            if (((held && trigPress) || (modPress && trigHeld) ||
                 (modPress && _trigDownAt > 0f && Time.time - _trigDownAt < 0.2f)) && !_comboHeld)
             {
                 // The toggle fires in three cases: first button held and second pressed; second
