@@ -432,7 +432,7 @@ namespace Dalvanix
         private static readonly Color PickColor = new Color(0.95f, 0.65f, 0.15f, 1f);
         private static readonly Color OnColor = new Color(0.2f, 0.75f, 0.3f, 1f);
         private static readonly Color TabColor = new Color(0.3f, 0.34f, 0.44f, 1f);
-        private const float WheelFont = 0.16f; // TMP font size; the holder's scale sizes the text
+        private const float LabelFontSize = 0.16f; // TMP font size; the holder's scale sizes the text
 
         /// <summary>
         /// Per-frame driver. It must be called every frame for the combo timing, hover, dwell and
@@ -850,7 +850,7 @@ namespace Dalvanix
             {
                 // Example: size 0.04 gives sc 0.25, so font size 0.16 under a 0.25 scale draws
                 // letters about 0.04 high. Sizes under 0.004 are raised to 0.004.
-                float sc = Mathf.Max(0.004f, size) / WheelFont;
+                float sc = Mathf.Max(0.004f, size) / LabelFontSize;
                 GameObject tparent = new GameObject("dalvanix_QmLabelHolder");
                 tparent.transform.SetParent(_root.transform, false);
                 tparent.transform.localPosition = lpos;
@@ -865,7 +865,7 @@ namespace Dalvanix
                 TextMeshPro t = go.AddComponent<TextMeshPro>();
                 TMP_FontAsset font = Font();
                 if (font != null) t.font = font;
-                t.fontSize = WheelFont;               // the holder's scale sets the size
+                t.fontSize = LabelFontSize;               // the holder's scale sets the size
                 t.alignment = align;
                 t.enableWordWrapping = false;
                 t.color = Color.white;
