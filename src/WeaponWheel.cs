@@ -307,8 +307,7 @@ namespace Dalvanix
                 facing.Normalize();
                 // Placed 0.45 m ahead horizontally and 0.12 m below the head.
                 Vector3 center = head.position + facing * WheelDist + Vector3.down * WheelDrop;
-                Vector3 tagForward = center - head.position;
-                _root.transform.SetPositionAndRotation(center, Quaternion.LookRotation(tagForward.normalized, Vector3.up));
+                _root.transform.SetPositionAndRotation(center, Quaternion.LookRotation((center - head.position).normalized, Vector3.up));
                 for (int i = 0; i < SlotCount; i++)
                 {
                     // Starts at the top (90 degrees) and steps clockwise by 72 degrees per slot.
