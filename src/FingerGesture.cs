@@ -28,7 +28,7 @@ namespace Dalvanix
         internal static MelonPreferences_Entry<float> TriggerMin;    // gesture shows from this trigger amount
         internal static MelonPreferences_Entry<float> TriggerMax;    // gesture hides at/above this trigger amount
         internal static MelonPreferences_Entry<bool> NetFinger;     // multiplayer: spawn the finger from the mod.io pack so players w/o the mod see it
-        internal static MelonPreferences_Entry<string> Hands;       // which hand can make the gesture (Hands enum)
+        internal static MelonPreferences_Entry<string> Hands;       // which hand can make the gesture (FingerHands enum)
         private static FingerHands _hands = FingerHands.Both;
 
         // Joint weights, in order: Hand, Index 1, Middle 1, Ring 1, Pinky 1, Thumb 1.
