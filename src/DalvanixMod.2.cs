@@ -57,7 +57,7 @@ namespace Dalvanix
                 Position = pos,
                 Rotation = rot,
                 SpawnEffect = false,
-                SpawnCallback = new Action<NetworkAssetSpawner.SpawnCallbackInfo>(cb =>
+                SpawnCallback = cb =>
                 {
                     // Exceptions from onSpawned are caught and logged here, so they never
                     // propagate into Fusion's spawn callback.
@@ -69,7 +69,7 @@ namespace Dalvanix
                         onSpawned?.Invoke(cb.Spawned, nid);
                     }
                     catch (Exception e) { Melon<DalvanixMod>.Logger.Error("railgun net fx callback: " + (e == null ? null : e.ToString())); }
-                })
+                }
             });
         }
     }
@@ -336,7 +336,7 @@ namespace Dalvanix
                 Position = pos,
                 Rotation = rot,
                 SpawnEffect = false,
-                SpawnCallback = new Action<NetworkAssetSpawner.SpawnCallbackInfo>(cb =>
+                SpawnCallback = cb =>
                 {
                     try
                     {
@@ -348,7 +348,7 @@ namespace Dalvanix
                         onSpawned?.Invoke(cb.Spawned, nid);
                     }
                     catch (Exception e) { Melon<DalvanixMod>.Logger.Error("fusion spawn callback: " + (e == null ? null : e.ToString())); }
-                })
+                }
             });
         }
 

@@ -237,7 +237,7 @@ namespace Dalvanix
                 Position = pos,
                 Rotation = rot,
                 SpawnEffect = false,
-                SpawnCallback = (Action<LabFusion.RPC.NetworkAssetSpawner.SpawnCallbackInfo>)(cb =>
+                SpawnCallback = cb =>
                 {
                     try
                     {
@@ -250,7 +250,7 @@ namespace Dalvanix
                         onSpawned?.Invoke(cb.Spawned, id);
                     }
                     catch (Exception e) { Melon<DalvanixMod>.Logger.Error("fusion spawn callback: " + e); }
-                })
+                }
             });
         }
 

@@ -62,9 +62,9 @@ namespace Dalvanix
             var p = top.CreatePage("Reload", new Color(1f, 0.85f, 0.4f), 0, true);
             // Turning reload help off restores every ignored pair at once. Changing either
             // sub-option also clears, so the next check rebuilds the pairs with the new options.
-            p.CreateBool("Reload help", Color.white, Enabled.Value, new Action<bool>(v => { Enabled.Value = v; Save(); if (!v) Clear("off"); }));
-            p.CreateBool("Hand through gun", Color.yellow, HandThroughGun.Value, new Action<bool>(v => { HandThroughGun.Value = v; Save(); Clear("changed"); }));
-            p.CreateBool("Magazine through gun", Color.yellow, MagThroughGun.Value, new Action<bool>(v => { MagThroughGun.Value = v; Save(); Clear("changed"); }));
+            p.CreateBool("Reload help", Color.white, Enabled.Value, v => { Enabled.Value = v; Save(); if (!v) Clear("off"); });
+            p.CreateBool("Hand through gun", Color.yellow, HandThroughGun.Value, v => { HandThroughGun.Value = v; Save(); Clear("changed"); });
+            p.CreateBool("Magazine through gun", Color.yellow, MagThroughGun.Value, v => { MagThroughGun.Value = v; Save(); Clear("changed"); });
         }
 
         private static void Save() { try { Cat.SaveToFile(false); } catch { } }

@@ -33,7 +33,7 @@ namespace Dalvanix
                 Position = pos,
                 Rotation = rot,
                 SpawnEffect = false,
-                SpawnCallback = (Action<NetworkAssetSpawner.SpawnCallbackInfo>)(cb =>
+                SpawnCallback = cb =>
                 {
                     try
                     {
@@ -43,7 +43,7 @@ namespace Dalvanix
                         onSpawned?.Invoke(cb.Spawned, id);
                     }
                     catch (Exception e) { Melon<DalvanixMod>.Logger.Error("railgun net fx callback: " + e); }
-                })
+                }
             });
         }
     }
