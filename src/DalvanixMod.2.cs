@@ -175,7 +175,7 @@ namespace Dalvanix
         /// </summary>
         private static string SafeLocalId()
         {
-            try { byte b = FusionImpl.LocalSmallId(); return b.ToString(); } catch { return "?"; }
+            try { return FusionImpl.LocalSmallId().ToString(); } catch { return "?"; }
         }
 
         internal static bool HasMyEntity => MyEntityId != 0;
