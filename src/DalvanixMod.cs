@@ -363,7 +363,7 @@ namespace Dalvanix
 
         // level unloaded: the game drops all networked entities and resets the networked
         // manager, which can strand our sword entity permanently ("Attempting to access
-        // NetworkEntity not present"). Drop our references - and punt the Fusion entity
+        // NetworkEntity not present"). Drop our references - and punt the Fusion entity.
         // Without this the next sword spawn adds a second entity and the whole sword flips
         // into the networked mirror path with no way back.
         private static void OnLevelUnloaded()

@@ -119,7 +119,7 @@ namespace Dalvanix
         }
     }
 
-    // Construction-erasure guard for this module only: every Fusion type here is
+    // Type-load guard for this module only: every Fusion type here is
     // only touched from methods that are NOT inlined into the caller, so the JIT
     // builds the caller without them. FusionSword.FusionLoaded already gates us,
     // and the try/catch in every caller turns any remaining failure into a fallback.

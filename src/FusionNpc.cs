@@ -103,7 +103,7 @@ namespace Dalvanix
         internal static void OnLevelUnloaded() { _queue.Clear(); }
     }
 
-    // Construction-erasure guard for this module only: every Fusion type here is
+    // Type-load guard for this module only: every Fusion type here is
     // only touched from methods that are NOT inlined into the caller. Callers go
     // through FusionNpc, whose own try/catch handles any failure.
     internal static class FusionNpcImpl

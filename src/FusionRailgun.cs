@@ -36,7 +36,7 @@ namespace Dalvanix
         }
     }
 
-    // Construction-erasure guard for this module only (see FusionDropkick).
+    // Type-load guard for this module only (see FusionDropkick).
     internal static class FusionRailgunImpl
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

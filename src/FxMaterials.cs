@@ -28,7 +28,7 @@ internal static class FxMaterials
     private static string _used = "";
 
     // URP's particle shaders are tried first - Find() is the fast exact path,
-    // the keyword scan is the fallback for renamed bodies.
+    // the keyword scan is the fallback for renamed shaders.
     private static readonly string[] Prefer =
     {
         "Universal Render Pipeline/Particles/Unlit", "Universal Render Pipeline/Unlit",
@@ -58,7 +58,7 @@ internal static class FxMaterials
         }
         if (!_shader)
         {
-            // fallback for renamed bodies: scan loaded shaders by keyword, in order of preference,
+            // fallback for renamed shaders: scan loaded shaders by keyword, in order of preference,
             // and never a Hidden helper
             try
             {
